@@ -232,7 +232,7 @@ internal sealed class Bandeau {
         ligne.Mettre(t);
         // Only an incoming transfer request reopens the panel, and it plays a sound only when the
         // window is inactive.
-        if (t.Sens == SensTransfert.Reception && t.Etat == EtatTransfert.Demande) {
+        if (t.Sens == SensTransfert.Reception && t.Etat == EtatTransfert.Attente) {
             F<StackPanel>("Panneau").Visibility = Visibility.Visible;
             if (!Fen.IsActive) {
                 F<System.Windows.Shapes.Ellipse>("PastilleChat").Visibility = Visibility.Visible;

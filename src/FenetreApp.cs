@@ -224,6 +224,11 @@ namespace TordaRa {
     internal static class Ui {
         private static ResourceDictionary _styles;
 
+        // ÉBAUCHE : à compléter (issue 8).
+        public static double Agrandi { get { throw new NotImplementedException(); } }
+        public static double P(double taille) { throw new NotImplementedException(); }
+        public static System.Windows.Media.FontFamily Police { get { throw new NotImplementedException(); } }
+
         public static BitmapImage Logo() {
             // Logo de la marque s'il est fourni, sinon le logo embarqué.
             if (Marque.LogoPng != null) {

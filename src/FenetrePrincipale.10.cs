@@ -13,6 +13,18 @@ namespace TordaRa
         /// <summary>Dialogue « attribuer ce poste » : même modèle que l'installeur, remplis avec les données de l'API.</summary>
         private sealed partial class ce
         {
+            public FenetrePrincipale acx;
+            public Window dlg;
+            public string idPoste, numero, machineLocale;
+            public bool[] modeMachine;
+            public PosteEset[] selM;
+            public ClientSupport[] selC;
+            public List<PosteEset> machines;
+            public List<ClientSupport> clients;
+            public Button ok;
+            public TextBlock msg;
+            public Action majBoutons, redessiner;
+
             /// <summary>Attribuer : rattache le poste à la machine choisie ou l'affecte au dossier choisi, hors du fil de l'interface.</summary>
             public void Attribuer(object sender, RoutedEventArgs e)
             {
@@ -118,6 +130,10 @@ namespace TordaRa
                 catch { }
             }
         }
+
+        // ÉBAUCHE : à compléter (issue 8).
+        private double DpiX { get { throw new NotImplementedException(); } }
+        private bool ResteSysteme { get { throw new NotImplementedException(); } }
 
         /// <summary>Active ou désactive l'écran verrouillé hors du fil de l'interface, puis remet la case et les réglages à jour.</summary>
         private void AppliquerEcranVerrouille(bool vise)

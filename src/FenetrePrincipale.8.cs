@@ -219,7 +219,7 @@ namespace TordaRa
                 C("OptEcranVerrouille").IsEnabled = false;
                 new System.Threading.Thread(() =>
                 {
-                    string err = _c.EcranVerrouille(vise);
+                    string err = _c.EcranVerrouilleActiver(vise);
                     try
                     {
                         Fen.Dispatcher.BeginInvoke(new Action(() =>

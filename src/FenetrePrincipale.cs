@@ -374,17 +374,6 @@ namespace TordaRa
         }
 
         // ---------- Arbre de dossiers ----------
-        private class NoeudDossier
-        {
-            public string Nom, Chemin;
-            public int N;
-            /// <summary>
-            /// Children are kept sorted case-insensitively, so the tree is drawn alphabetically and
-            /// "Acme" and "acme" merge into one node.
-            /// </summary>
-            public readonly SortedDictionary<string, NoeudDossier> Enfants = new SortedDictionary<string, NoeudDossier>(StringComparer.CurrentCultureIgnoreCase);
-        }
-
         private void AppliquerDossiers(InfoDossiers d)
         {
             // A null list from the service is treated as empty so later loops never see null.

@@ -8,18 +8,6 @@ using Microsoft.Win32;
 
 namespace TordaRa
 {
-    /// <summary>Entrée du registre des programmes installés.</summary>
-    internal sealed class EntreeDesinstallation
-    {
-        public string NomCle;
-        public string Nom;
-        public string Version;
-        public string Editeur;
-        public string ParentKeyName;
-        public string ReleaseType;
-        public bool SystemComponent;
-    }
-
     /// <summary>Matériel de la machine (fabricant, modèle, processeur, RAM, OS).</summary>
     internal sealed class Materiel
     {
@@ -29,13 +17,6 @@ namespace TordaRa
         public string Processeur = "";
         public int RamGo;
         public Dictionary<string, object> Windows = new Dictionary<string, object>();
-    }
-
-    /// <summary>Résultat d'une recherche de mises à jour Windows.</summary>
-    internal sealed class ResultatMaj
-    {
-        public int EnAttente;
-        public string DerniereInstallee = "";
     }
 
     /// <summary>

@@ -150,6 +150,7 @@ namespace TordaRa
         public string Tenant = "", Client = "", Nom = "", NomPerso = "", Os = "", OsVersion = "", AgentVersion = "";
         public string Produit = "", ProduitVersion = "", EtatProtect = "", DerniereVue = "", IpLocale = "", IpPublique = "";
         public string Cpu = "", TypeAppareil = "", AffecteA = "", Uuid = "", BridgeNumero = "";
+        public string Bureau = "", LocalUuid = "";
         public string Libelle { get { return NomPerso.Length > 0 ? NomPerso : Nom; } }
         /// <summary>
         /// Linked only when the bridge number has exactly 9 characters.
@@ -186,7 +187,7 @@ namespace TordaRa
     /// <summary>Un client avec ses postes sous ESET — la vue d'ensemble de l'onglet.</summary>
     internal sealed class ClientSupport
     {
-        public string Tenant = "", Nom = "", DerniereVue = "";
+        public string Tenant = "", Nom = "", DerniereVue = "", Groupe = "";
         public int IdGs, IdClient, NbPostes, NbAlertes, NbSurveiller;
         public bool Alerte { get { return NbAlertes > 0; } }
     }

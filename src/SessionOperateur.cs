@@ -945,6 +945,13 @@ namespace TordaRa
             return res;
         }
 
+        // ÉBAUCHE : à compléter (issue 8).
+        public bool RattachementParClient { get { throw new NotImplementedException(); } }
+        public string IdentifiantOf(string numero) { throw new NotImplementedException(); }
+        public List<string> MachinesDisponibles() { throw new NotImplementedException(); }
+        public bool AjouterMachineAuGroupe(string nom, string groupe) { throw new NotImplementedException(); }
+        public bool LierPosteSupport(long idGs, string uuid, string machine) { throw new NotImplementedException(); }
+
         /// <summary>
         /// Connection and profile are left alone. Changement fires only if the assistant was
         /// available before.

@@ -4,9 +4,6 @@ using System.Threading;
 
 namespace TordaRa
 {
-    enum SensTransfert { EnvoiVersPoste, RecuDuPoste }
-    enum EtatTransfert { EnCours, Termine, Echec, Annule }
-
     /// <summary>Un transfert de fichier en cours : fichier ouvert, acquittements à recevoir.</summary>
     sealed class Transfert
     {
@@ -28,10 +25,10 @@ namespace TordaRa
         public int Pourcent
             { get { return Taille > 0 ? (int)Math.Min(100, Fait * 100 / Taille) : (Etat == EtatTransfert.Termine ? 100 : 0); } }
         /// <summary>
-        /// Failure and cancellation also count as finished.
+        /// Failure, refusal and cancellation also count as finished; a waiting offer does not.
         /// </summary>
         public bool Fini
-            { get { return Etat != EtatTransfert.EnCours; } }
+            { get { return Etat != EtatTransfert.EnCours && Etat != EtatTransfert.Attente; } }
 
         // État interne côté visionneuse (l'envoi vers le poste).
         internal FileStream Flux;

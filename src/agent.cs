@@ -73,13 +73,6 @@ namespace TordaRa
         void Annoncer(string sp, string etat, int secondes, string message);
     }
 
-    internal interface ISourceInventaire
-    {
-        List<EntreeDesinstallation> LireDesinstallation();
-        Materiel LireMateriel();
-        ResultatMaj RechercherMisesAJour();
-    }
-
     internal interface ITerminal
     {
         event Action<string, string> Sortie;

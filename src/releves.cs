@@ -24,16 +24,6 @@ namespace TordaRa
         public string Editeur = "";
     }
 
-    internal sealed class Materiel
-    {
-        public int RamGo;
-        public string Modele = "";
-        public string Fabricant = "";
-        public string Serie = "";
-        public string Processeur = "";
-        public string Windows = "";
-    }
-
     internal sealed class ResultatMaj
     {
         public int EnAttente;

@@ -184,7 +184,7 @@ namespace TordaRa {
         public void Accepter(int id, string chemin)
         {
             var t = Trouver(id);
-            if (t == null || t.Sens != SensTransfert.Reception || t.Etat != EtatTransfert.EnAttente) return;
+            if (t == null || t.Sens != SensTransfert.Reception || t.Etat != EtatTransfert.Attente) return;
             try
             {
                 t.Chemin = chemin;
@@ -203,7 +203,7 @@ namespace TordaRa {
         public void Refuser(int id)
         {
             var t = Trouver(id);
-            if (t == null || t.Sens != SensTransfert.Reception || t.Etat != EtatTransfert.EnAttente) return;
+            if (t == null || t.Sens != SensTransfert.Reception || t.Etat != EtatTransfert.Attente) return;
             t.Etat = EtatTransfert.Refuse;
             _canal.Texte(Message("f_non", id));
             Signaler(t);
@@ -289,11 +289,11 @@ namespace TordaRa {
             switch (type)
             {
                 case "f_oui":                           // l'offre est acceptée : on envoie
-                    if (tr.Sens == SensTransfert.Envoi && tr.Etat == EtatTransfert.EnAttente)
+                    if (tr.Sens == SensTransfert.Envoi && tr.Etat == EtatTransfert.Attente)
                     { tr.Etat = EtatTransfert.EnCours; Signaler(tr); Task.Run(() => Envoyer(tr)); }
                     break;
                 case "f_non":                           // l'offre est refusée
-                    if (tr.Sens == SensTransfert.Envoi && tr.Etat == EtatTransfert.EnAttente)
+                    if (tr.Sens == SensTransfert.Envoi && tr.Etat == EtatTransfert.Attente)
                     { tr.Etat = EtatTransfert.Refuse; Signaler(tr); }
                     break;
                 case "f_ack":                           // le morceau n est arrivé : on avance
