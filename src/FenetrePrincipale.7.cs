@@ -345,7 +345,7 @@ namespace TordaRa {
             F<TextBox>("RdpUtilisateur").Text = c.Utilisateur;
             F<TextBox>("RdpDomaine").Text = c.Domaine;
             T("RdpErreur").Text = "";
-            E("").Visibility = Visibility.Visible;
+            E("BtnRdpReinit").Visibility = Visibility.Visible;
         }
 
         private void ReinitFormRdp() {
@@ -357,7 +357,7 @@ namespace TordaRa {
             F<TextBox>("RdpUtilisateur").Text = "";
             F<TextBox>("RdpDomaine").Text = "";
             T("RdpErreur").Text = "";
-            E("").Visibility = Visibility.Collapsed;
+            E("BtnRdpReinit").Visibility = Visibility.Collapsed;
         }
 
         private void EnregistrerRdpUi() {
@@ -370,13 +370,13 @@ namespace TordaRa {
                 Id = _rdpEditId, Label = F<TextBox>("RdpNom").Text.Trim(), Hote = hote,
                 Port = port, Utilisateur = F<TextBox>("RdpUtilisateur").Text.Trim(), Domaine = F<TextBox>("RdpDomaine").Text.Trim()
             };
-            B("").IsEnabled = false;
+            B("BtnRdpEnregistrer").IsEnabled = false;
             ThreadPool.QueueUserWorkItem(delegate {
                 ConnexionRdp r = null;
                 try { r = _c.Operateur.EnregistrerRdp(c); } catch { }
                 try {
                     Fen.Dispatcher.BeginInvoke(new Action(delegate {
-                        B("").IsEnabled = true;
+                        B("BtnRdpEnregistrer").IsEnabled = true;
                         if (r == null) { T("RdpErreur").Text = "Enregistrement impossible."; return; }
                         ReinitFormRdp();
                         ChargerCarnetRdp();

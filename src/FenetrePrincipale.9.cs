@@ -16,7 +16,7 @@ namespace TordaRa
         {
             var o = _c.Operateur;
 
-            B("").Visibility = o.IaDisponible ? Visibility.Visible : Visibility.Collapsed;
+            B("BtnIaBanniere").Visibility = o.IaDisponible ? Visibility.Visible : Visibility.Collapsed;
 
             // Le bouton « Qui peut se connecter » n'existe que pour un compte connecté
             B("BtnBureauxRdp").Visibility = o.Connecte ? Visibility.Visible : Visibility.Collapsed;
