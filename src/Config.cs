@@ -18,6 +18,10 @@ namespace TordaRa
         /// <summary>"toujours" : accord demandé à chaque connexion ; "mdp" : voir Relais.</summary>
         public string Consentement = "toujours";
         public bool MajAuto = true;
+        /// <summary>Réglages de Relais (ChangerControle, ChangerRedemarrage…).</summary>
+        public bool Controle = true, Redemarrage, OutilsAdmin, Rdp = true, Enregistrement;
+        /// <summary>Mot de passe fixe : empreinte salée (Relais), jamais le mot de passe en clair ; "" = aucun.</summary>
+        public string MdpFixe = "";
 
         /// <summary>
         /// True once the server has given this post an id and a secret.
@@ -43,6 +47,12 @@ namespace TordaRa
                 c.Nom = Json.Chaine(d, "nom");
                 if (Json.Chaine(d, "consentement").Length > 0) c.Consentement = Json.Chaine(d, "consentement");
                 if (d.ContainsKey("majAuto")) c.MajAuto = Json.Booleen(d, "majAuto");
+                if (d.ContainsKey("controle")) c.Controle = Json.Booleen(d, "controle");
+                c.Redemarrage = Json.Booleen(d, "redemarrage");
+                c.OutilsAdmin = Json.Booleen(d, "outilsAdmin");
+                if (d.ContainsKey("rdp")) c.Rdp = Json.Booleen(d, "rdp");
+                c.Enregistrement = Json.Booleen(d, "enregistrement");
+                c.MdpFixe = Json.Chaine(d, "mdpFixe");
             }
             catch (Exception e) { Journal.Ecrire("configuration illisible : " + e.Message); }
             return c;
@@ -57,6 +67,12 @@ namespace TordaRa
             d["nom"] = Nom;
             d["consentement"] = Consentement;
             d["majAuto"] = MajAuto;
+            d["controle"] = Controle;
+            d["redemarrage"] = Redemarrage;
+            d["outilsAdmin"] = OutilsAdmin;
+            d["rdp"] = Rdp;
+            d["enregistrement"] = Enregistrement;
+            d["mdpFixe"] = MdpFixe;
             Directory.CreateDirectory(Journal.Dossier);
             File.WriteAllText(Chemin, Json.Ecrire(d), new UTF8Encoding(false));
         }

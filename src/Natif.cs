@@ -29,8 +29,6 @@ namespace TordaRa
     internal static class ProtectionInjection { public static void Proteger(Window w) { throw new NotImplementedException(); } }
     internal static class Alea { public static int Entier(int max) { throw new NotImplementedException(); } }
     internal static class CarnetRdp { public static void Connecter(string hote, int port, string utilisateur, string domaine, string mdp) { throw new NotImplementedException(); } }
-    internal static class ServiceHote { public static bool Installe() { throw new NotImplementedException(); } }
-    internal static class SecretMachine { public static void Deposer(string serveur, string id, string secret, string nom, string consentement) { throw new NotImplementedException(); } }
     internal static class Defiler { public static void Gerer(ScrollViewer sv) { throw new NotImplementedException(); } }
     internal sealed class PosteDistant
     {
