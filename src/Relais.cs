@@ -117,6 +117,7 @@ namespace TordaRa
             _enr = new MachineEnregistrement(_effetsEnr);
             Outils = new OutilsAgent(new ContexteOutils
             {
+                Poste = new PosteLocal(),
                 PidAgent = Process.GetCurrentProcess().Id,
                 RedemarrageAutorise = () => PeutRedemarrer,
                 OutilsAutorise = () => OutilsAdminAutorises,
@@ -214,6 +215,7 @@ namespace TordaRa
         private async Task Boucle()
         {
             int erreurs = 0;
+            string journalise = "";
             while (!_arret.IsCancellationRequested)
             {
                 bool etabli = false;
@@ -225,6 +227,9 @@ namespace TordaRa
                 }
                 catch { }
                 if (_detail.Length > 0 && detail.Length == 0) detail = _detail;
+                // Logged once per cause, not at every attempt.
+                if (detail != journalise && detail.Length > 0) Journal.Ecrire("relais hors ligne : " + detail);
+                journalise = detail;
                 _ws = null;
                 Perdu();
                 Changer(Etat.HorsLigne, detail);

@@ -19,6 +19,8 @@ namespace TordaRa
     internal static class TunnelRdp
     {
         private const int Tampon = 32 * 1024;
+        /// <summary>Port du service RDP local ; les tests le pointent sur leur propre écoute.</summary>
+        internal static int PortRdp = 3389;
 
         // =============== Poste cible : ws -> localhost:3389 ===============
         public static void OuvrirAgent(string serveur, string jeton)
@@ -34,7 +36,7 @@ namespace TordaRa
                     {
                         // The local RDP service is reached before the relay, so if it is not
                         // listening, no WebSocket is opened.
-                        await tcp.ConnectAsync(IPAddress.Loopback, 3389);
+                        await tcp.ConnectAsync(IPAddress.Loopback, PortRdp);
                         tcp.NoDelay = true;
                         using (var ws = new ClientWebSocket())
                         {
