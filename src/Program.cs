@@ -50,8 +50,9 @@ namespace TordaRa
             using (Mutex verrou = new Mutex(false, Installation.NomVerrou("TordaRaHote")))
             {
                 bool pris;
-                // A restarted agent (update, enrolment) waits for the one it replaces to exit.
-                try { pris = verrou.WaitOne(10000); }
+                // An agent restarted in the background (update, enrolment) waits for the one it
+                // replaces to exit; another start leaves at once.
+                try { pris = verrou.WaitOne(o.Background || o.ApresMaj ? 10000 : 0); }
                 catch (AbandonedMutexException) { pris = true; }
                 if (!pris) { Journal.Ecrire("agent déjà en cours : ce lancement s'arrête"); return 0; }
                 try
@@ -97,7 +98,9 @@ namespace TordaRa
             System.Windows.Forms.Application.EnableVisualStyles();
             FenetreApp fenetres = new FenetreApp(c);
             Barre barre = new Barre(relais, c, fenetres, o.Background || c.Hote, c.Hote);
-            c.Quitter += () => System.Windows.Forms.Application.Exit();
+            // Quitter comes from another thread: the message loop is ended on its own.
+            SynchronizationContext ui = SynchronizationContext.Current;
+            c.Quitter += () => ui.Post(_ => barre.ExitThread(), null);
             if (o.Ouvrir || !o.Background) fenetres.Ouvrir("");
             System.Windows.Forms.Application.Run(barre);
             fenetres.Arreter();

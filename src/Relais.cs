@@ -423,6 +423,17 @@ namespace TordaRa
             string sp = Json.Chaine(m, "sp");
             string ticket = Json.Chaine(m, "ticket");
             var v = new Visionneur { R = this, Sp = sp, Qui = Json.Chaine(m, "nom") };
+            // The password, checked outside the lock (the fixed one takes a key derivation):
+            // "temp" asks in every mode, "fixe" only with "toujours", a wrong one is refused.
+            string mdp = Json.Chaine(m, "mdp");
+            bool temp = ticket.Length == 0 && Egaux(mdp, _mdp);
+            bool fixe = ticket.Length == 0 && !temp && _cfg.Enrole && VerifierFixe(mdp, _cfg.MdpFixe);
+            if (ticket.Length == 0 && !temp && !fixe)
+            {
+                Journal.Ecrire("connexion refusée : mot de passe incorrect");
+                Refuser(sp, "mdp");
+                return;
+            }
             bool demander;
             lock (_verrou)
             {
@@ -434,24 +445,12 @@ namespace TordaRa
                     v.Qui = avant.Qui; v.Fiable = avant.Fiable;
                     demander = false;
                 }
-                else if (ticket == "compte")
+                else if (ticket == "compte" || fixe)
                 {
-                    v.Fiable = true;
+                    v.Fiable = ticket == "compte";
                     demander = !_cfg.Enrole || _cfg.Consentement == "toujours";
                 }
-                else if (ticket.Length > 0) demander = true;
-                else
-                {
-                    string mdp = Json.Chaine(m, "mdp");
-                    if (Egaux(mdp, _mdp)) demander = true;
-                    else if (_cfg.Enrole && VerifierFixe(mdp, _cfg.MdpFixe)) demander = _cfg.Consentement == "toujours";
-                    else
-                    {
-                        Journal.Ecrire("connexion refusée : mot de passe incorrect");
-                        Refuser(sp, "mdp");
-                        return;
-                    }
-                }
+                else demander = true;
                 v.LimiteUtc = DateTime.UtcNow.AddSeconds(DelaiDemandeS);
                 _vis[sp] = v;
             }
