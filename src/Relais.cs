@@ -70,6 +70,8 @@ namespace TordaRa
         private readonly Dictionary<string, Operateur> _autorisesAvant = new Dictionary<string, Operateur>();
         private readonly PartageEcran _ecran;
         private readonly MachineEnregistrement _enr;
+        /// <summary>The time base of MachineEnregistrement (ms), which never wraps.</summary>
+        private readonly Stopwatch _chrono = Stopwatch.StartNew();
         private readonly EffetsEnregistrement _effetsEnr;
         private readonly CancellationTokenSource _arret = new CancellationTokenSource();
         private readonly object _verrouEnvoi = new object();
@@ -97,7 +99,6 @@ namespace TordaRa
         internal int DelaiDemandeS = 60;
         internal TimeSpan DelaiInventaire = Inventaire.DelaiApresConnexion;
         internal TimeSpan PeriodeInventaire = Inventaire.Periode;
-        internal ISourceInventaire SourceInventaire = new InventairePoste();
 
         public event Action Changement;
         public event Action<Demande> NouvelleDemande;
@@ -308,7 +309,6 @@ namespace TordaRa
                 case "refus":
                     if (sp.Length > 0) break;
                     _detail = "Connexion refusée par le service (" + Json.Chaine(m, "raison") + ") : nouvel essai automatique";
-                    Journal.Ecrire("relais : connexion refusée (" + Json.Chaine(m, "raison") + ")");
                     return true;
                 case "code":
                     _code = Json.Chaine(m, "code");
@@ -343,7 +343,7 @@ namespace TordaRa
                     }
                     break;
                 case "enregistrement":
-                    _enr.Demander(sp, Environment.TickCount);
+                    _enr.Demander(sp, _chrono.ElapsedMilliseconds);
                     break;
                 case "chat":
                     {
@@ -615,7 +615,7 @@ namespace TordaRa
                 }
                 if (inventaire) ThreadPool.QueueUserWorkItem(_ => Inventorier());
                 bool avant = _enr.EstEnregistre;
-                _enr.Tick(Environment.TickCount);
+                _enr.Tick(_chrono.ElapsedMilliseconds);
                 if (avant != _enr.EstEnregistre) Signaler();
                 Outils.Tick();
             }
@@ -628,7 +628,7 @@ namespace TordaRa
             if (Interlocked.Exchange(ref _inventaireEnCours, 1) == 1) return;
             try
             {
-                Instantane i = Inventaire.Collecter(SourceInventaire, Inventaire.DelaiMajMs);
+                Instantane i = Inventaire.Collecter(new InventairePoste(), Inventaire.DelaiMajMs);
                 DateTime maintenant = DateTime.UtcNow;
                 if (!Inventaire.DoitEnvoyer(!_cfg.Enrole, i.Empreinte, _derniereEmpreinte, _dernierInventaireUtc, maintenant)) return;
                 if (!Envoyer(i.Message)) return;
@@ -821,7 +821,7 @@ namespace TordaRa
 
         public void RepondreEnregistrement(string sp, bool ok)
         {
-            _enr.Accord(sp, ok, Environment.TickCount);
+            _enr.Accord(sp, ok, _chrono.ElapsedMilliseconds);
             Signaler();
         }
 
