@@ -91,13 +91,14 @@ namespace TordaRa
             {
                 using (s)
                 {
-                    var info = new InfoService { Nom = s.ServiceName, Libelle = s.DisplayName, Etat = s.Status.ToString() };
-                    try { info.Demarrage = s.StartType.ToString(); } catch (Exception) { }
-                    liste.Add(info);
+                    liste.Add(new InfoService { Nom = s.ServiceName, Libelle = s.DisplayName, Etat = s.Status.ToString(), Demarrage = Demarrage(s) });
                 }
             }
             return liste;
         }
+
+        /// <summary>À part : Mono n'a pas StartType, et c'est GetServices qui doit y échouer, pas la compilation de Services.</summary>
+        private static string Demarrage(ServiceController s) { return s.StartType.ToString(); }
 
         public ResultatOutil ActionService(string nom, string action)
         {
