@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Xunit;
+
+// Tests share the process environment (XDG_DATA_HOME) and start servers and programs: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TordaRa.Tests
 {
@@ -47,6 +51,16 @@ namespace TordaRa.Tests
             string d = Path.Combine(Path.GetTempPath(), "tordara-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(d);
             return d;
+        }
+
+        /// <summary>
+        /// Points Journal.Dossier of this test process at a new empty folder (Mono reads
+        /// XDG_DATA_HOME on every call) and returns it.
+        /// </summary>
+        public static string DossierIsole()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(NouvelleMaison(), "donnees"));
+            return TordaRa.Journal.Dossier;
         }
 
         public static string Dossier(string maison) { return Path.Combine(maison, ".local", "share", "TordaRa"); }
