@@ -25,6 +25,8 @@ namespace TordaRa.Tests
 
         public PontBridge(string reglages)
         {
+            // What the classes under test keep in Journal.Dossier (session, config) starts empty.
+            Programme.DossierIsole();
             string dll = Construire();
             var ecoute = new TcpListener(IPAddress.Loopback, 0);
             ecoute.Start();
