@@ -1,11 +1,15 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 
 namespace TordaRa
 {
-    // ÉBAUCHE : à remplacer (issue 8).
+    /// <summary>Déclarations Windows (user32, dwmapi, kernel32) : crochet clavier, capture, coins arrondis, origine des saisies.</summary>
     internal static class Native
     {
         public const int WH_KEYBOARD_LL = 13;
@@ -18,6 +22,14 @@ namespace TordaRa
         public delegate IntPtr HookProc(int nCode, IntPtr wParam, IntPtr lParam);
         [StructLayout(LayoutKind.Sequential)]
         public struct KBDLLHOOKSTRUCT { public uint vkCode; public uint scanCode; public uint flags; public uint time; public IntPtr dwExtraInfo; }
+        // Origine du message de saisie en cours (Windows 8 et suivants) : ProtectionInjection.
+        public const int WM_NCMOUSEMOVE = 0x00A0, WM_NCXBUTTONDBLCLK = 0x00AD;
+        public const int WM_KEYFIRST = 0x0100, WM_KEYLAST = 0x0109;
+        public const int WM_MOUSEFIRST = 0x0200, WM_MOUSELAST = 0x020E;
+        public const int IMO_INJECTED = 0x02;
+        [StructLayout(LayoutKind.Sequential)]
+        public struct INPUT_MESSAGE_SOURCE { public int deviceType; public int originId; }
+        [DllImport("user32.dll")] public static extern bool GetCurrentInputMessageSource(out INPUT_MESSAGE_SOURCE inputMessageSource);
         [DllImport("user32.dll", SetLastError = true)] public static extern IntPtr SetWindowsHookEx(int idHook, HookProc lpfn, IntPtr hMod, uint dwThreadId);
         [DllImport("user32.dll", SetLastError = true)] public static extern bool UnhookWindowsHookEx(IntPtr hhk);
         [DllImport("user32.dll")] public static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
@@ -26,16 +38,145 @@ namespace TordaRa
         [DllImport("user32.dll")] public static extern bool SetWindowDisplayAffinity(IntPtr hWnd, uint dwAffinity);
         [DllImport("dwmapi.dll")] public static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
     }
-    internal static class ProtectionInjection { public static void Proteger(Window w) { throw new NotImplementedException(); } }
-    internal static class Alea { public static int Entier(int max) { throw new NotImplementedException(); } }
-    internal static class CarnetRdp { public static void Connecter(string hote, int port, string utilisateur, string domaine, string mdp) { throw new NotImplementedException(); } }
+
+    /// <summary>
+    /// Les fenêtres où répond la personne devant le poste (accord, bandeau) : le technicien qui
+    /// pilote la souris et le clavier à distance ne doit pas pouvoir y cliquer ni y taper.
+    /// </summary>
+    internal static class ProtectionInjection
+    {
+        /// <summary>
+        /// Mouse and keyboard messages for this window that Windows marks as injected (SendInput,
+        /// which is how remote control reaches the desktop) are dropped before WPF sees them.
+        /// Hardware input, and input from UIAccess tools such as the on-screen keyboard, still
+        /// passes. Must be called on the window's thread.
+        /// </summary>
+        public static void Proteger(Window w)
+        {
+            IntPtr h = IntPtr.Zero;
+            w.SourceInitialized += delegate { h = new WindowInteropHelper(w).Handle; };
+            ThreadMessageEventHandler filtre = delegate (ref MSG m, ref bool traite)
+            {
+                if (traite || h == IntPtr.Zero || m.hwnd != h) return;
+                bool saisie = (m.message >= Native.WM_KEYFIRST && m.message <= Native.WM_KEYLAST)
+                    || (m.message >= Native.WM_MOUSEFIRST && m.message <= Native.WM_MOUSELAST)
+                    || (m.message >= Native.WM_NCMOUSEMOVE && m.message <= Native.WM_NCXBUTTONDBLCLK);
+                if (saisie && Injectee()) traite = true;
+            };
+            // The thread filter runs before WPF's own keyboard processing and before dispatch.
+            ComponentDispatcher.ThreadFilterMessage += filtre;
+            w.Closed += delegate { ComponentDispatcher.ThreadFilterMessage -= filtre; };
+        }
+
+        /// <summary>
+        /// Before Windows 8 the origin cannot be read, and the input passes.
+        /// </summary>
+        private static bool Injectee()
+        {
+            try
+            {
+                Native.INPUT_MESSAGE_SOURCE source;
+                return Native.GetCurrentInputMessageSource(out source) && source.originId == Native.IMO_INJECTED;
+            }
+            catch { return false; }
+        }
+    }
+
+    /// <summary>Tirages cryptographiques (mot de passe fixe proposé).</summary>
+    internal static class Alea
+    {
+        private static readonly RandomNumberGenerator Source = RandomNumberGenerator.Create();
+
+        /// <summary>
+        /// A uniform integer from 0 to max - 1. Draws at or above the last whole multiple of max
+        /// are drawn again, so that no value is more likely than another.
+        /// </summary>
+        public static int Entier(int max)
+        {
+            uint limite = uint.MaxValue - uint.MaxValue % (uint)max;
+            var octets = new byte[4];
+            uint v;
+            do
+            {
+                lock (Source) Source.GetBytes(octets);
+                v = BitConverter.ToUInt32(octets, 0);
+            }
+            while (v >= limite);
+            return (int)(v % (uint)max);
+        }
+    }
+
+    /// <summary>Connexion Bureau à distance d'une fiche du carnet RDP (Windows : cmdkey et mstsc).</summary>
+    internal static class CarnetRdp
+    {
+        /// <summary>
+        /// The account is stored for TERMSRV/hote (cmdkey), where mstsc looks for it, so the
+        /// password never goes on mstsc's command line. Without a user name mstsc asks for the
+        /// account itself. Throws when a program cannot be started.
+        /// </summary>
+        public static void Connecter(string hote, int port, string utilisateur, string domaine, string mdp)
+        {
+            if (!string.IsNullOrEmpty(utilisateur))
+            {
+                string compte = string.IsNullOrEmpty(domaine) ? utilisateur : domaine + "\\" + utilisateur;
+                Lancer("cmdkey.exe", Citer("/generic:TERMSRV/" + hote) + " " + Citer("/user:" + compte) + " " + Citer("/pass:" + mdp), true);
+            }
+            Lancer("mstsc.exe", Citer("/v:" + hote + ":" + port), false);
+        }
+
+        private static void Lancer(string programme, string arguments, bool attendre)
+        {
+            var psi = new ProcessStartInfo(programme, arguments) { UseShellExecute = false, CreateNoWindow = true };
+            using (Process p = Process.Start(psi))
+            {
+                // mstsc must find the account already stored.
+                if (attendre) p.WaitForExit(10000);
+            }
+        }
+
+        /// <summary>
+        /// One argument between double quotes, as the C runtime splits a command line: a quote
+        /// is escaped with a backslash, and backslashes before a quote are doubled.
+        /// </summary>
+        private static string Citer(string s)
+        {
+            var sb = new StringBuilder("\"");
+            int barres = 0;
+            foreach (char ch in s)
+            {
+                if (ch == '\\') { barres++; continue; }
+                sb.Append('\\', ch == '"' ? barres * 2 + 1 : barres);
+                barres = 0;
+                sb.Append(ch);
+            }
+            return sb.Append('\\', barres * 2).Append('"').ToString();
+        }
+    }
+
     internal static class ServiceHote { public static bool Installe() { throw new NotImplementedException(); } }
     internal static class SecretMachine { public static void Deposer(string serveur, string id, string secret, string nom, string consentement) { throw new NotImplementedException(); } }
-    internal static class Defiler { public static void Gerer(ScrollViewer sv) { throw new NotImplementedException(); } }
+
+    /// <summary>Liste qui défile dans une boîte de dialogue.</summary>
+    internal static class Defiler
+    {
+        /// <summary>
+        /// The vertical bar shows only when the list overflows, and rows take the viewport's
+        /// width instead of growing past it.
+        /// </summary>
+        public static void Gerer(ScrollViewer sv)
+        {
+            sv.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            sv.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        }
+    }
+
+    /// <summary>Un poste tel que le serveur le connaît : son identifiant dans le parc (s'il est déjà connu) et son numéro.</summary>
     internal sealed class PosteDistant
     {
         public string Bureau = "";
         public string NumeroDistant = "";
-        public string ClientAffiche() { throw new NotImplementedException(); }
+
+        /// <summary>Le poste en tête du dialogue d'affectation, par son numéro.</summary>
+        public string ClientAffiche() { return "Poste " + Ui.Formate(NumeroDistant); }
     }
 }
