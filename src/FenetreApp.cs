@@ -224,10 +224,31 @@ namespace TordaRa {
     internal static class Ui {
         private static ResourceDictionary _styles;
 
-        // ÉBAUCHE : à compléter (issue 8).
-        public static double Agrandi { get { throw new NotImplementedException(); } }
-        public static double P(double taille) { throw new NotImplementedException(); }
-        public static System.Windows.Media.FontFamily Police { get { throw new NotImplementedException(); } }
+        private static double _agrandi;
+
+        /// <summary>
+        /// The "make text bigger" factor of Windows' accessibility settings (TextScaleFactor, 100
+        /// to 225 %), read once: 1 without the setting. WPF does not apply it by itself.
+        /// </summary>
+        public static double Agrandi {
+            get {
+                if (_agrandi == 0) {
+                    double f = 1;
+                    try {
+                        object v = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Accessibility", "TextScaleFactor", null);
+                        if (v is int && (int)v > 100 && (int)v <= 225) f = (int)v / 100.0;
+                    } catch { }
+                    _agrandi = f;
+                }
+                return _agrandi;
+            }
+        }
+
+        // Taille de police agrandie comme le texte de Windows.
+        public static double P(double taille) { return taille * Agrandi; }
+
+        // Police des fenêtres construites dans le code, comme celle de DemanderMotDePasse.
+        public static System.Windows.Media.FontFamily Police { get { return new System.Windows.Media.FontFamily("Segoe UI"); } }
 
         public static BitmapImage Logo() {
             // Logo de la marque s'il est fourni, sinon le logo embarqué.

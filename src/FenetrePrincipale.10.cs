@@ -131,10 +131,6 @@ namespace TordaRa
             }
         }
 
-        // ÉBAUCHE : à compléter (issue 8).
-        private double DpiX { get { throw new NotImplementedException(); } }
-        private bool ResteSysteme { get { throw new NotImplementedException(); } }
-
         /// <summary>Active ou désactive l'écran verrouillé hors du fil de l'interface, puis remet la case et les réglages à jour.</summary>
         private void AppliquerEcranVerrouille(bool vise)
         {

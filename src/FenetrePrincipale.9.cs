@@ -507,6 +507,12 @@ namespace TordaRa
         /// <summary>Client supervisé : nom, nombre de postes, alerte.</summary>
         private sealed class ClientSup { public string Nom = ""; public int Nb; public bool Alerte; }
 
+        /// <summary>Horizontal DPI scale of the window (1 at 96 dpi).</summary>
+        private double DpiX { get { return VisualTreeHelper.GetDpi(Fen).DpiScaleX; } }
+
+        /// <summary>Le texte garde la taille de Windows (non agrandi) : les boutons gardent leurs marges larges.</summary>
+        private bool ResteSysteme { get { return Ui.Agrandi <= 1; } }
+
         /// <summary>Fenêtre de choix du rattachement d'un poste : machine supervisée ou client.</summary>
         private void ChoixRattachement(PosteDistant poste)
         {
