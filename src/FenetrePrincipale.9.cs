@@ -683,6 +683,12 @@ namespace TordaRa
             recherche.TextChanged += delegate { redessiner(); };
             majBoutons();
             redessiner();
+            // Le choix et les listes de l'API passent par le dialogue « attribuer ce poste ».
+            var attribution = new ce { acx = this, dlg = dlg, idPoste = idPoste, numero = numero, machineLocale = machineLocale,
+                modeMachine = modeMachine, selM = selM, selC = selC, machines = machines, clients = clients,
+                ok = ok, msg = msg, majBoutons = majBoutons, redessiner = redessiner };
+            ok.Click += attribution.Attribuer;
+            System.Threading.ThreadPool.QueueUserWorkItem(attribution.ChargerDepuisApi);
             dlg.ShowDialog();
         }
 

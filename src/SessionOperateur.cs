@@ -619,7 +619,8 @@ namespace TordaRa
                             IdGs = (int)Json.Nombre(c, "id_gs"), Tenant = Json.Chaine(c, "tenant"),
                             IdClient = (int)Json.Nombre(c, "id_client"), Nom = Json.Chaine(c, "nom"),
                             NbPostes = (int)Json.Nombre(c, "nb_postes"), NbAlertes = (int)Json.Nombre(c, "nb_alertes"),
-                            NbSurveiller = (int)Json.Nombre(c, "nb_surveiller"), DerniereVue = Json.Chaine(c, "derniere_vue") });
+                            NbSurveiller = (int)Json.Nombre(c, "nb_surveiller"), DerniereVue = Json.Chaine(c, "derniere_vue"),
+                            Groupe = Json.Chaine(c, "groupe") });
                 }
             }
             catch (Exception erreur) { Journal.Ecrire("clients supervisés : " + erreur.GetType().Name); }
@@ -945,12 +946,67 @@ namespace TordaRa
             return res;
         }
 
-        // ÉBAUCHE : à compléter (issue 8).
-        public bool RattachementParClient { get { throw new NotImplementedException(); } }
-        public string IdentifiantOf(string numero) { throw new NotImplementedException(); }
-        public List<string> MachinesDisponibles() { throw new NotImplementedException(); }
-        public bool AjouterMachineAuGroupe(string nom, string groupe) { throw new NotImplementedException(); }
-        public bool LierPosteSupport(long idGs, string uuid, string machine) { throw new NotImplementedException(); }
+        // --- Rattachement d'un poste à la supervision ----------------------
+
+        /// <summary>
+        /// True for an operator with the Support profile (/op/moi, profil.support): the attach
+        /// dialog then starts with the client choice rather than the supervised machine.
+        /// </summary>
+        public bool RattachementParClient { get { return _connecte && _profilSupport; } }
+
+        /// <summary>
+        /// The fleet id (/op/postes) of the post that carries this number or this machine name,
+        /// or "" when no post of the fleet does.
+        /// </summary>
+        public string IdentifiantOf(string numeroOuMachine)
+        {
+            if (string.IsNullOrEmpty(numeroOuMachine)) return "";
+            foreach (PosteOp p in Postes())
+                if (p.Numero == numeroOuMachine || string.Equals(p.Hostname, numeroOuMachine, StringComparison.OrdinalIgnoreCase))
+                    return p.Id;
+            return "";
+        }
+
+        // Machines de la supervision qu'un poste peut rejoindre : « NOM », ou « [uuid]NOM »
+        // pour la machine d'un poste Bridge (uuid local de la machine).
+        public List<string> MachinesDisponibles()
+        {
+            var liste = new List<string>();
+            if (!_connecte) return liste;
+            var r = Appeler("GET", "/op/support/machines", null, DelaiCourtMs);
+            if (r.Statut == 401) { Oublier(); return liste; }
+            if (r.Statut != 200) return liste;
+            try
+            {
+                var o = Json.Lire(r.Corps);
+                if (o != null && o.ContainsKey("machines")) liste = ChaineListe(o["machines"]);
+            }
+            catch (Exception erreur) { Journal.Ecrire("machines disponibles : " + erreur.GetType().Name); }
+            return liste;
+        }
+
+        // Ajoute une machine à un groupe statique de la supervision.
+        public bool AjouterMachineAuGroupe(string nom, string groupe)
+        {
+            if (!_connecte || string.IsNullOrEmpty(nom) || string.IsNullOrEmpty(groupe)) return false;
+            var corps = new Dictionary<string, object> { { "nom", nom }, { "groupe", groupe } };
+            var r = Appeler("POST", "/op/support/groupe", Json.Ecrire(corps), DelaiCourtMs);
+            if (r.Statut == 401) { Oublier(); return false; }
+            return r.Statut == 200;
+        }
+
+        /// <summary>
+        /// Links the supervised machine (id_gs plus a non-empty uuid, as in EditerPosteSupport) to
+        /// the Bridge post of the Windows machine named here. Without the uuid nothing is sent.
+        /// </summary>
+        public bool LierPosteSupport(long idGs, string uuid, string machine)
+        {
+            if (!_connecte || string.IsNullOrEmpty(uuid)) return false;
+            var corps = new Dictionary<string, object> { { "id_gs", idGs }, { "uuid", uuid }, { "machine", machine ?? "" } };
+            var r = Appeler("POST", "/op/support/lien", Json.Ecrire(corps), DelaiCourtMs);
+            if (r.Statut == 401) { Oublier(); return false; }
+            return r.Statut == 200;
+        }
 
         /// <summary>
         /// Connection and profile are left alone. Changement fires only if the assistant was
