@@ -53,7 +53,8 @@ namespace TordaRa
         /// </summary>
         public static void Proteger(Window w)
         {
-            IntPtr h = IntPtr.Zero;
+            // The handle exists once the window's source is initialized, usually after this call.
+            IntPtr h = new WindowInteropHelper(w).Handle;
             w.SourceInitialized += delegate { h = new WindowInteropHelper(w).Handle; };
             ThreadMessageEventHandler filtre = delegate (ref MSG m, ref bool traite)
             {
