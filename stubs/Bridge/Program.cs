@@ -295,6 +295,7 @@ op.MapPost("/support/ticket", async (HttpContext ctx) =>
         return Results.Json(new { ok = true, id });
     }
 });
+Rattachement.Mapper(op, etat);   // machines, groupes statiques et liens (Rattachement.cs)
 
 // --- Assistant IA : la réponse reprend la question ; le quota est compté ---
 
