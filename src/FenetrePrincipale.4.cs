@@ -311,7 +311,7 @@ namespace TordaRa
 
         /// <summary>
         /// Hides the attach banner only when a supervised station already carries this number. No
-        /// match or a failed read leaves the banner as it is and offers to attach this post.
+        /// match or a failed read leaves the banner as it is.
         /// </summary>
         private void VerifierRattachement(string numero)
         {
@@ -326,11 +326,12 @@ namespace TordaRa
                     }
                 }
                 catch { }
+                // Nothing is posted to the UI when no station matches.
+                if (!connu) return;
                 try
                 {
                     Fen.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (!connu) { ChoixRattachement(new PosteDistant { Bureau = _c.Cfg.Id, NumeroDistant = numero }); return; }
                         _rattachementFait = true;
                         E("BandeauRattacher").Visibility = Visibility.Collapsed;
                     }));

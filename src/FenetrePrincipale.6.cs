@@ -486,6 +486,12 @@ namespace TordaRa
                         carte.ContextMenu.Items.Add(retirer);
                     }
                 }
+                if (_c.Operateur.PeutRattacher)
+                {
+                    var affecter = new MenuItem { Header = "Affecter ce poste…" };
+                    affecter.Click += delegate { ChoixRattachement(new PosteDistant { Bureau = p.Id, NumeroDistant = p.Numero, Client = p.Client ?? "" }); };
+                    carte.ContextMenu.Items.Add(affecter);
+                }
                 carte.ContextMenu.Items.Add(new Separator());
                 var retirer2 = new MenuItem { Header = "Retirer ce poste…" };
                 retirer2.Click += delegate { RetirerPosteUi(p); };

@@ -176,8 +176,9 @@ namespace TordaRa
     {
         public string Bureau = "";
         public string NumeroDistant = "";
+        public string Client = "";
 
-        /// <summary>Le poste en tête du dialogue d'affectation, par son numéro.</summary>
-        public string ClientAffiche() { return "Poste " + Ui.Formate(NumeroDistant); }
+        /// <summary>Le dossier client du poste, « À classer » quand il n'en a pas.</summary>
+        public string ClientAffiche() { return Client.Trim().Length > 0 ? Client : "À classer"; }
     }
 }
