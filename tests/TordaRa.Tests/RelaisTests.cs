@@ -15,8 +15,8 @@ namespace TordaRa.Tests
     public class CollectionRelais : ICollectionFixture<BridgeCommun> { }
 
     /// <summary>
-    /// Une doublure pour les tests du relais, et un Journal.Dossier à part : sous Mono il suit
-    /// XDG_DATA_HOME, relu à chaque appel ; TORDARA_LIENS garde les raccourcis d'Enroler hors du bureau.
+    /// Une doublure pour les tests du relais (qui isole Journal.Dossier) ; TORDARA_LIENS garde les
+    /// raccourcis d'Enroler hors du bureau.
     /// </summary>
     public sealed class BridgeCommun : IDisposable
     {
@@ -24,9 +24,7 @@ namespace TordaRa.Tests
 
         public BridgeCommun()
         {
-            string d = Programme.NouvelleMaison();
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", d);
-            Environment.SetEnvironmentVariable("TORDARA_LIENS", Path.Combine(d, "liens"));
+            Environment.SetEnvironmentVariable("TORDARA_LIENS", Path.Combine(Programme.NouvelleMaison(), "liens"));
             Pont = new PontBridge();
         }
 
