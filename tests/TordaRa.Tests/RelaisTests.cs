@@ -11,7 +11,11 @@ using Xunit;
 
 namespace TordaRa.Tests
 {
-    [CollectionDefinition("Relais")]
+    /// <summary>
+    /// Run alone, after the parallel ones: each PontBridge moves Journal.Dossier (XDG_DATA_HOME,
+    /// process-wide), which these tests write and read back.
+    /// </summary>
+    [CollectionDefinition("Relais", DisableParallelization = true)]
     public class CollectionRelais : ICollectionFixture<BridgeCommun> { }
 
     /// <summary>
