@@ -10,7 +10,7 @@ namespace TordaRa
         public string Serveur = "";
         public bool SansRun, SansUi, Silencieux, SansBureau, SansLancer;
         public bool Console, DesinstallerTout, Background, Ouvrir, ApresMaj;
-        public bool InstallerService, DesinstallerService;
+        public bool InstallerService, DesinstallerService, Service;
         /// <summary>--maj-finir PID CIBLE ARGUMENTS… : PID 0 quand l'option est absente.</summary>
         public int MajPid;
         public string MajCible = "";
@@ -41,6 +41,7 @@ namespace TordaRa
                     case "--apres-maj": o.ApresMaj = true; break;
                     case "--installer-service": o.InstallerService = true; break;
                     case "--desinstaller-service": o.DesinstallerService = true; break;
+                    case "--service": o.Service = true; break;
                     case "--maj-finir":
                         // Maj.Appliquer writes the pid, the target, then the arguments to replay.
                         if (i + 2 >= a.Length || !int.TryParse(a[i + 1], out o.MajPid)) break;

@@ -23,6 +23,7 @@ namespace TordaRa
             if (o.DesinstallerTout) return Setup.DesinstallerTout(o);
             if (o.InstallerService) return ServiceHote.Installer();
             if (o.DesinstallerService) return ServiceHote.Desinstaller();
+            if (o.Service) return ServiceHote.Executer();
             if (o.Console) return Console(o);
             string invitation = CodeInvitation.Resoudre(o.Arguments, exe);
             if (invitation.Length > 0) return Invitation.MettreSousSupervision(o.Serveur.Length > 0 ? o.Serveur : Build.ServeurParDefaut, invitation, o.Silencieux);

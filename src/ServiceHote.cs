@@ -86,6 +86,13 @@ namespace TordaRa
             catch (Exception e) { Journal.Ecrire("désinstallation du service impossible : " + e.Message); return 1; }
         }
 
+        /// <summary>--service: started by the service manager, never by hand.</summary>
+        public static int Executer()
+        {
+            ServiceBase.Run(new ServiceAgent());
+            return 0;
+        }
+
         static int Sc(string arguments)
         {
             using (Process p = Process.Start(new ProcessStartInfo("sc.exe", arguments) { UseShellExecute = false, CreateNoWindow = true }))
@@ -94,6 +101,27 @@ namespace TordaRa
                 return p.HasExited ? p.ExitCode : -1;
             }
         }
+    }
+
+    /// <summary>
+    /// Le service lui-même : la liaison du poste en service, sans fenêtre, avec l'identité que
+    /// SecretMachine a déposée, pour que le poste reste joignable écran verrouillé.
+    /// </summary>
+    internal sealed class ServiceAgent : ServiceBase
+    {
+        private Relais _relais;
+
+        public ServiceAgent() { ServiceName = ServiceHote.Nom; }
+
+        protected override void OnStart(string[] args)
+        {
+            Config cfg = SecretMachine.Lire();
+            _relais = new Relais(cfg);
+            _relais.Demarrer(new Controleur(_relais, cfg, true), true);
+            Journal.Ecrire("service " + ServiceName + " démarré");
+        }
+
+        protected override void OnStop() { if (_relais != null) _relais.Arreter(); }
     }
 
     /// <summary>
@@ -127,6 +155,18 @@ namespace TordaRa
             acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), FileSystemRights.FullControl, AccessControlType.Allow));
             File.SetAccessControl(Chemin, acl);
             Journal.Ecrire("secret machine déposé pour le service");
+        }
+
+        /// <summary>The deposited identity; throws when it is missing or does not decrypt.</summary>
+        public static Config Lire()
+        {
+            byte[] clair = ProtectedData.Unprotect(File.ReadAllBytes(Chemin), null, DataProtectionScope.LocalMachine);
+            Dictionary<string, object> d = Json.Lire(Encoding.UTF8.GetString(clair));
+            return new Config
+            {
+                Serveur = Json.Chaine(d, "serveur"), Id = Json.Chaine(d, "id"), Secret = Json.Chaine(d, "secret"),
+                Nom = Json.Chaine(d, "nom"), Consentement = Json.Chaine(d, "consentement")
+            };
         }
 
         public static void Effacer()
