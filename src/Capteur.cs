@@ -379,7 +379,9 @@ namespace TordaRa
         private void EcrirePresse(string texte)
         {
             if (texte.Length == 0) return;
-            EnSta(() => Clipboard.SetDataObject(texte, true, 4, 50));
+            // SetText : copie durable sous Windows ; sous Mono, sans la remise à GTK de SetDataObject(…, true),
+            // dont le presse-papier ne répond plus à la lecture faute de boucle GTK.
+            EnSta(() => Clipboard.SetText(texte));
         }
 
         private void EnSta(Action action)

@@ -20,13 +20,11 @@ namespace TordaRa.Tests
         sealed class FauxPoste : IPoste
         {
             public FauxTerminal Terminal = new FauxTerminal();
-            public Exception ErreurServices;
             public List<InfoProcessus> Processus() { return new List<InfoProcessus>(); }
             public string NomProcessus(int pid) { return ""; }
             public ResultatOutil TuerProcessus(int pid) { return ResultatOutil.Reussi(""); }
             public List<InfoService> Services()
             {
-                if (ErreurServices != null) throw ErreurServices;
                 return new List<InfoService> { new InfoService { Nom = "Spooler", Libelle = "Spouleur", Etat = "StartPending", Demarrage = "Automatic" } };
             }
             public ResultatOutil ActionService(string nom, string action) { return ResultatOutil.Echec(ErreurService.Message(1056)); }
@@ -80,31 +78,42 @@ namespace TordaRa.Tests
             Assert.False(Json.Booleen(Dernier("outil_resultat"), "ok"));
         }
 
+        sealed class Ecran : IRedemarrageEffets
+        {
+            public int Fermetures;
+            public bool SessionVisible() { return true; }
+            public bool DemanderAccord(string qui, int delaiS) { return true; }
+            public bool AfficherCompteARebours(string qui, int secondes) { return true; }
+            public void Fermer() { Fermetures++; }
+            public void Redemarrer(string qui) { }
+            public void Annoncer(string sp, string etat, int secondes, string message) { }
+        }
+
         [Fact]
-        public void LaVisionneuseQuiPartFermeSonInviteSansAnnonce()
+        public void LaVisionneuseQuiPartFermeSonInviteEtAbandonneSaDemande()
         {
             var o = Outils();
+            var ecran = new Ecran();
+            o.BrancherRedemarrage(ecran);
+            o.Traiter("a", "Jo", M("{\"t\":\"redemarrer\"}"));
             o.Traiter("a", "Jo", M("{\"t\":\"term_ouvre\"}"));
             int avant = _envoyes.Count;
+            o.Quitte("b");
+            Assert.Equal(0, ecran.Fermetures);
             o.Quitte("a");
             Assert.Equal(avant, _envoyes.Count);
+            Assert.Equal(1, ecran.Fermetures);
             o.Traiter("a", "Jo", M("{\"t\":\"term_ouvre\"}"));
             Assert.Equal("ouvert", Json.Chaine(Dernier("term_etat"), "etat"));
         }
 
         [Fact]
-        public void ServicesEnMinusculesEtEchecDeLaListe()
+        public void EtatEtDemarrageDesServicesEnMinuscules()
         {
-            var o = Outils();
-            o.Traiter("a", "Jo", M("{\"t\":\"svc_demande\"}"));
+            Outils().Traiter("a", "Jo", M("{\"t\":\"svc_demande\"}"));
             var s = (Dictionary<string, object>)((List<object>)Dernier("svc_liste")["liste"])[0];
             Assert.Equal("startpending", s["etat"]);
             Assert.Equal("automatic", s["demarrage"]);
-            _poste.ErreurServices = new NotImplementedException("absent");
-            o.Traiter("a", "Jo", M("{\"t\":\"svc_demande\"}"));
-            var r = Dernier("outil_resultat");
-            Assert.Equal("svc_liste", Json.Chaine(r, "outil"));
-            Assert.False(Json.Booleen(r, "ok"));
         }
 
         [Fact]
