@@ -70,6 +70,8 @@ namespace TordaRa
         private readonly Dictionary<string, Operateur> _autorisesAvant = new Dictionary<string, Operateur>();
         private readonly PartageEcran _ecran;
         private readonly MachineEnregistrement _enr;
+        /// <summary>The time base of MachineEnregistrement (ms), which never wraps.</summary>
+        private readonly Stopwatch _chrono = Stopwatch.StartNew();
         private readonly EffetsEnregistrement _effetsEnr;
         private readonly CancellationTokenSource _arret = new CancellationTokenSource();
         private readonly object _verrouEnvoi = new object();
@@ -97,7 +99,6 @@ namespace TordaRa
         internal int DelaiDemandeS = 60;
         internal TimeSpan DelaiInventaire = Inventaire.DelaiApresConnexion;
         internal TimeSpan PeriodeInventaire = Inventaire.Periode;
-        internal ISourceInventaire SourceInventaire = new InventairePoste();
 
         public event Action Changement;
         public event Action<Demande> NouvelleDemande;
@@ -308,7 +309,6 @@ namespace TordaRa
                 case "refus":
                     if (sp.Length > 0) break;
                     _detail = "Connexion refusée par le service (" + Json.Chaine(m, "raison") + ") : nouvel essai automatique";
-                    Journal.Ecrire("relais : connexion refusée (" + Json.Chaine(m, "raison") + ")");
                     return true;
                 case "code":
                     _code = Json.Chaine(m, "code");
@@ -343,7 +343,7 @@ namespace TordaRa
                     }
                     break;
                 case "enregistrement":
-                    _enr.Demander(sp, Environment.TickCount);
+                    _enr.Demander(sp, _chrono.ElapsedMilliseconds);
                     break;
                 case "chat":
                     {
@@ -423,6 +423,17 @@ namespace TordaRa
             string sp = Json.Chaine(m, "sp");
             string ticket = Json.Chaine(m, "ticket");
             var v = new Visionneur { R = this, Sp = sp, Qui = Json.Chaine(m, "nom") };
+            // The password, checked outside the lock (the fixed one takes a key derivation):
+            // "temp" asks in every mode, "fixe" only with "toujours", a wrong one is refused.
+            string mdp = Json.Chaine(m, "mdp");
+            bool temp = ticket.Length == 0 && Egaux(mdp, _mdp);
+            bool fixe = ticket.Length == 0 && !temp && _cfg.Enrole && VerifierFixe(mdp, _cfg.MdpFixe);
+            if (ticket.Length == 0 && !temp && !fixe)
+            {
+                Journal.Ecrire("connexion refusée : mot de passe incorrect");
+                Refuser(sp, "mdp");
+                return;
+            }
             bool demander;
             lock (_verrou)
             {
@@ -434,24 +445,12 @@ namespace TordaRa
                     v.Qui = avant.Qui; v.Fiable = avant.Fiable;
                     demander = false;
                 }
-                else if (ticket == "compte")
+                else if (ticket == "compte" || fixe)
                 {
-                    v.Fiable = true;
+                    v.Fiable = ticket == "compte";
                     demander = !_cfg.Enrole || _cfg.Consentement == "toujours";
                 }
-                else if (ticket.Length > 0) demander = true;
-                else
-                {
-                    string mdp = Json.Chaine(m, "mdp");
-                    if (Egaux(mdp, _mdp)) demander = true;
-                    else if (_cfg.Enrole && VerifierFixe(mdp, _cfg.MdpFixe)) demander = _cfg.Consentement == "toujours";
-                    else
-                    {
-                        Journal.Ecrire("connexion refusée : mot de passe incorrect");
-                        Refuser(sp, "mdp");
-                        return;
-                    }
-                }
+                else demander = true;
                 v.LimiteUtc = DateTime.UtcNow.AddSeconds(DelaiDemandeS);
                 _vis[sp] = v;
             }
@@ -616,7 +615,7 @@ namespace TordaRa
                 }
                 if (inventaire) ThreadPool.QueueUserWorkItem(_ => Inventorier());
                 bool avant = _enr.EstEnregistre;
-                _enr.Tick(Environment.TickCount);
+                _enr.Tick(_chrono.ElapsedMilliseconds);
                 if (avant != _enr.EstEnregistre) Signaler();
                 Outils.Tick();
             }
@@ -629,7 +628,7 @@ namespace TordaRa
             if (Interlocked.Exchange(ref _inventaireEnCours, 1) == 1) return;
             try
             {
-                Instantane i = Inventaire.Collecter(SourceInventaire, Inventaire.DelaiMajMs);
+                Instantane i = Inventaire.Collecter(new InventairePoste(), Inventaire.DelaiMajMs);
                 DateTime maintenant = DateTime.UtcNow;
                 if (!Inventaire.DoitEnvoyer(!_cfg.Enrole, i.Empreinte, _derniereEmpreinte, _dernierInventaireUtc, maintenant)) return;
                 if (!Envoyer(i.Message)) return;
@@ -822,7 +821,7 @@ namespace TordaRa
 
         public void RepondreEnregistrement(string sp, bool ok)
         {
-            _enr.Accord(sp, ok, Environment.TickCount);
+            _enr.Accord(sp, ok, _chrono.ElapsedMilliseconds);
             Signaler();
         }
 
