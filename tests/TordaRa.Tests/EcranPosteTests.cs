@@ -12,7 +12,6 @@ namespace TordaRa.Tests
     /// Le partage d'écran de l'agent démarré par le programme (Relais, PartageEcran) vu par
     /// LiaisonVisionneuse à travers la doublure : l'écran de l'Xvfb, ses tuiles, le presse-papier.
     /// </summary>
-    [Collection("Ecran")]
     public class EcranPosteTests
     {
         static int Compte<T>(List<T> l) { lock (l) return l.Count; }

@@ -4,8 +4,6 @@ using Xunit;
 
 namespace TordaRa.Tests
 {
-    /// <summary>L'écran et le presse-papier de l'Xvfb sont partagés : ces tests ne courent pas en même temps.</summary>
-    [Collection("Ecran")]
     public class PartageEcranTests
     {
         readonly List<byte[]> _trames = new List<byte[]>();
