@@ -79,7 +79,16 @@ namespace TordaRa
                     }, null, 5000, 60000))
                     {
                         if (o.SansUi) fin.WaitOne();
-                        else AgentFenetres(relais, c, o);
+                        else
+                        {
+                            try { AgentFenetres(relais, c, o); }
+                            catch (Exception e) when (e is TypeLoadException || e is System.IO.FileNotFoundException)
+                            {
+                                // Without WPF (Mono) the agent stays reachable, with no window nor icon.
+                                Journal.Ecrire("fenêtres de l'agent impossibles : " + e.Message);
+                                fin.WaitOne();
+                            }
+                        }
                     }
                     relais.Arreter();
                     return 0;

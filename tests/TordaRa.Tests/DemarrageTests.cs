@@ -44,15 +44,24 @@ namespace TordaRa.Tests
         }
 
         [Fact]
-        public void UnPaquetNommeSetupInstalleEnSilence()
+        public void UnPaquetNommeSetupInstalleEnSilenceEtLanceLaCopie()
         {
             string maison = Programme.NouvelleMaison();
+            string dossier = Programme.Dossier(maison);
+            Directory.CreateDirectory(dossier);
+            File.WriteAllText(Path.Combine(dossier, "config.json"), "{\"serveur\":\"" + Ferme + "\"}");
             string setup = Path.Combine(maison, "TordaRa-setup.exe");
             File.Copy(Programme.Chemin, setup);
-            Assert.Equal(0, Executer("--silencieux --sans-lancer", maison, setup));
-            Assert.True(File.Exists(Path.Combine(Programme.Dossier(maison), "TordaRa.exe")));
-            Assert.Contains("installation terminée (silencieuse)", Programme.JournalDe(maison));
-            Assert.Contains("<value name=\"DisplayName\"", Inscription(maison));
+            try
+            {
+                Assert.Equal(0, Executer("--silencieux", maison, setup));
+                Assert.True(File.Exists(Path.Combine(dossier, "TordaRa.exe")));
+                Assert.Contains("installation terminée (silencieuse)", Programme.JournalDe(maison));
+                Assert.Contains("<value name=\"DisplayName\"", Inscription(maison));
+                // The installed copy, started as the agent: no WPF here, so it goes on without windows.
+                Assert.True(Programme.Attendre(() => Programme.JournalDe(maison).Contains("fenêtres de l'agent impossibles")));
+            }
+            finally { Programme.ArreterCopiesDe(dossier); }
         }
 
         [Fact]

@@ -71,12 +71,7 @@ namespace TordaRa.Tests
                 finally
                 {
                     // La copie installée, que Enroler a démarrée en tâche de fond.
-                    foreach (var p in Process.GetProcesses())
-                        try
-                        {
-                            if (File.ReadAllText("/proc/" + p.Id + "/cmdline").StartsWith(dossier)) p.Kill();
-                        }
-                        catch (SystemException) { }
+                    Programme.ArreterCopiesDe(dossier);
                 }
             }
         }

@@ -87,6 +87,17 @@ namespace TordaRa.Tests
             return p;
         }
 
+        /// <summary>Arrête les programmes lancés depuis ce dossier (la copie installée qu'un mode a démarrée).</summary>
+        public static void ArreterCopiesDe(string dossier)
+        {
+            foreach (var p in Process.GetProcesses())
+                try
+                {
+                    if (File.ReadAllText("/proc/" + p.Id + "/cmdline").StartsWith(dossier)) p.Kill();
+                }
+                catch (SystemException) { }
+        }
+
         /// <summary>Attend qu'une condition devienne vraie ; faux au bout du délai.</summary>
         public static bool Attendre(Func<bool> condition, int delaiMs = 20000)
         {
