@@ -164,6 +164,8 @@ namespace TordaRa
         private Thread _fil;
         private volatile bool _arret;
         private string _presseDebut = "";
+        private readonly object _verrouPresse = new object();
+        private volatile Control _presse;
         private string _dernierSignal = "";
 
         public PartageEcran(Action<string, byte[]> envoyerTrame, Action<string, Dictionary<string, object>> envoyer)
@@ -387,11 +389,37 @@ namespace TordaRa
         private void EnSta(Action action)
         {
             Exception erreur = null;
-            var fil = new Thread(() => { try { action(); } catch (Exception ex) { erreur = ex; } }) { IsBackground = true };
-            fil.SetApartmentState(ApartmentState.STA);
-            fil.Start();
-            if (!fil.Join(5000)) erreur = new TimeoutException("presse-papier occupé");
+            try
+            {
+                IAsyncResult fait = FilPresse().BeginInvoke((MethodInvoker)(() => { try { action(); } catch (Exception ex) { erreur = ex; } }));
+                if (!fait.AsyncWaitHandle.WaitOne(5000)) erreur = new TimeoutException("presse-papier occupé");
+            }
+            catch (Exception ex) { erreur = ex; }
             if (erreur != null) Signaler("presse-papier : " + erreur.Message);
+        }
+
+        /// <summary>Un seul fil STA pour le presse-papier, qui vit autant que l'agent avec sa boucle de
+        /// messages : sous X11, le texte écrit n'est servi aux autres programmes que tant qu'elle tourne.</summary>
+        private Control FilPresse()
+        {
+            lock (_verrouPresse)
+            {
+                if (_presse != null) return _presse;
+                Exception echec = null;
+                var pret = new ManualResetEvent(false);
+                var fil = new Thread(() =>
+                {
+                    try { var c = new Control(); if (c.Handle != IntPtr.Zero) _presse = c; }
+                    catch (Exception ex) { echec = ex; }
+                    finally { pret.Set(); }
+                    if (_presse != null) Application.Run();
+                }) { IsBackground = true, Name = "PressePapier" };
+                fil.SetApartmentState(ApartmentState.STA);
+                fil.Start();
+                pret.WaitOne();
+                if (_presse == null) throw echec ?? new InvalidOperationException("fenêtre du presse-papier impossible");
+                return _presse;
+            }
         }
 
         // --- Saisie (user32 ; absente sous Mono : l'erreur est journalisée, l'agent continue) ---

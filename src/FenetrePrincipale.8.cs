@@ -217,19 +217,7 @@ namespace TordaRa
                     return;
                 }
                 C("OptEcranVerrouille").IsEnabled = false;
-                new System.Threading.Thread(() =>
-                {
-                    string err = _c.EcranVerrouilleActiver(vise);
-                    try
-                    {
-                        Fen.Dispatcher.BeginInvoke(new Action(() =>
-                        {
-                            C("OptEcranVerrouille").IsEnabled = true;
-                            Appliquer(C("OptEcranVerrouille"), err);
-                        }));
-                    }
-                    catch { }
-                })
+                new System.Threading.Thread(() => AppliquerEcranVerrouille(vise))
                 { IsBackground = true }.Start();
             };
             B("BtnReparerService").Click += (_, __) =>

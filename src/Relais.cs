@@ -31,6 +31,7 @@ namespace TordaRa
         {
             public string Qui = "";
             public bool Fiable;
+            public bool Preuve;
         }
 
         /// <summary>Une visionneuse jointe : en attente d'accord, puis autorisée.</summary>
@@ -40,6 +41,8 @@ namespace TordaRa
             public string Sp = "";
             public string Qui = "";
             public bool Fiable;
+            /// <summary>Joint avec le mot de passe du poste (temporaire ou fixe), ou reprise d'un tel canal.</summary>
+            public bool Preuve;
             public bool Autorise;
             public DateTime LimiteUtc;
             public Transferts Fichiers;
@@ -355,7 +358,7 @@ namespace TordaRa
                     v.Fichiers.TraiterTexte(m);
                     break;
                 case "enroler":
-                    Rattacher(sp, Json.Chaine(m, "jeton"), Json.Booleen(m, "demarrage"));
+                    Rattacher(sp, Json.Chaine(m, "jeton"), Json.Booleen(m, "demarrage"), v.Preuve);
                     break;
                 default:
                     if (!_ecran.Traiter(sp, m, ControleAutorise)) Outils.Traiter(sp, v.Qui, m);
@@ -434,6 +437,7 @@ namespace TordaRa
                 Refuser(sp, "mdp");
                 return;
             }
+            v.Preuve = temp || fixe;
             bool demander;
             lock (_verrou)
             {
@@ -442,7 +446,7 @@ namespace TordaRa
                 Operateur avant;
                 if (ticket == "reprise" && _autorisesAvant.TryGetValue(Json.Chaine(m, "precedent"), out avant))
                 {
-                    v.Qui = avant.Qui; v.Fiable = avant.Fiable;
+                    v.Qui = avant.Qui; v.Fiable = avant.Fiable; v.Preuve = avant.Preuve;
                     demander = false;
                 }
                 else if (ticket == "compte" || fixe)
@@ -494,7 +498,7 @@ namespace TordaRa
                 if (v.Autorise || !_vis.ContainsKey(v.Sp)) return;
                 if (Autorises().Count == 0) _debutSessionUtc = DateTime.UtcNow;
                 v.Autorise = true;
-                _autorisesAvant[v.Sp] = new Operateur { Qui = v.Qui, Fiable = v.Fiable };
+                _autorisesAvant[v.Sp] = new Operateur { Qui = v.Qui, Fiable = v.Fiable, Preuve = v.Preuve };
                 v.Fichiers = new Transferts(v, false) { Contact = v.Sp };
                 v.Fichiers.Change += t => { var h = TransfertChange; if (h != null) h(t); };
                 // An offer only waits when someone can answer it (FenetreApp listens to
@@ -643,17 +647,21 @@ namespace TordaRa
         /// <summary>
         /// The viewer's "enroler": the same enrolment as Installation.Enroler, answered by
         /// "rattache"; on success the installed copy it starts takes over and this one quits.
+        /// A refusal carries the reason the viewer reads: "autre" (already in service with an
+        /// account), "preuve" (not joined with the post's password), "licence" (enrolment
+        /// refused), or else the error's text.
         /// </summary>
-        private void Rattacher(string sp, string jeton, bool demarrage)
+        private void Rattacher(string sp, string jeton, bool demarrage, bool preuve)
         {
             ThreadPool.QueueUserWorkItem(delegate
             {
                 string raison = "";
-                if (_cfg.Enrole) raison = "Ce poste est déjà en service.";
+                if (_cfg.Enrole) raison = "autre";
+                else if (!preuve) raison = "preuve";
                 else
                 {
                     try { Installation.Enroler(_serveur, jeton, _c.Nom, demarrage, _sansUi); }
-                    catch (ErreurInstallation e) { raison = e.Message; }
+                    catch (ErreurInstallation e) { raison = e.Message == Installation.JetonRefuse ? "licence" : e.Message; }
                     catch (Exception e) { raison = "Mise en service impossible : " + e.Message; }
                 }
                 var m = new Dictionary<string, object>();

@@ -116,6 +116,8 @@ namespace TordaRa
         private const string NomLienDefaut = "RALRENO Bridge.lnk";
         private const string NomLienConsoleDefaut = "RALRENO Bridge - Console.lnk";
         private const string NomLienAncien = "RALRENO Assistance.lnk";
+        /// <summary>Le serveur a refusé l'enrôlement (403).</summary>
+        internal const string JetonRefuse = "Jeton d'enrôlement refusé.";
 
         public static string NomRun
         {
@@ -445,7 +447,7 @@ namespace TordaRa
                 // A 403 means the token was refused. Every other web failure, HTTP errors
                 // included, is reported as an unreachable server.
                 if (reponse != null && reponse.StatusCode == HttpStatusCode.Forbidden)
-                    throw new ErreurInstallation("Jeton d'enrôlement refusé.");
+                    throw new ErreurInstallation(JetonRefuse);
                 throw new ErreurInstallation("Serveur injoignable : " + e.Message);
             }
             catch (Exception e)

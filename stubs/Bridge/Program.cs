@@ -54,6 +54,8 @@ g.MapPost("/op/2fa", async (HttpContext ctx) =>
         {
             restants--;
             if (restants > 0) etat.Defis[defi] = restants; else etat.Defis.Remove(defi);
+            // Le dernier essai manqué clôt le défi : tout est à recommencer depuis l'identifiant.
+            if (restants == 0) return Results.Json(new { error = "TROP_DE_TENTATIVES" }, statusCode: 429);
             return Results.Json(new { tentativesRestantes = restants }, statusCode: 401);
         }
         etat.Defis.Remove(defi);

@@ -87,6 +87,8 @@ namespace TordaRa.Tests
                 poste.Liaison.DemanderPresse();
                 Assert.True(Programme.Attendre(() => recu != null), Programme.JournalDe(poste.Maison));
                 Assert.Equal(texte, recu);
+                // Un autre programme du même affichage le colle aussi.
+                Assert.Equal(texte, Programme.Executer("timeout", "10 xclip -o -selection clipboard", 20000));
             }
         }
 

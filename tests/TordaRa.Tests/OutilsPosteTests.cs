@@ -6,7 +6,7 @@ namespace TordaRa.Tests
 {
     /// <summary>
     /// Les outils d'administration de l'agent démarré par le programme (Relais, OutilsAgent,
-    /// PosteLocal), demandés par LiaisonVisionneuse à travers la doublure du serveur Bridge.
+    /// PosteLocal) et son rattachement, demandés par LiaisonVisionneuse à travers la doublure du serveur Bridge.
     /// </summary>
     public class OutilsPosteTests
     {
@@ -81,6 +81,20 @@ namespace TordaRa.Tests
                 Assert.Equal(MachineRedemarrage.CompteAReboursS, messages[0].Secondes);
                 Assert.True(Programme.Attendre(() => Programme.JournalDe(poste.Maison).Contains(
                     "[essai] redémarrage NON lancé (TORDARA_SANS_SHUTDOWN) : Redémarrage demandé par operateur@exemple.test"), 30000));
+            }
+        }
+
+        [Fact]
+        public void UnPosteDejaEnServiceRefuseLeRattachement()
+        {
+            using (var poste = new PosteEnLigne(true, false))
+            {
+                var reponses = new List<string>();
+                poste.Liaison.RattacheRecu += (ok, raison) => { lock (reponses) reponses.Add(ok + ":" + raison); };
+                poste.Joindre();
+                poste.Liaison.DemanderRattachement("jeton", true);
+                Assert.True(Programme.Attendre(() => Compte(reponses) == 1));
+                Assert.Equal("False:autre", reponses[0]);
             }
         }
 

@@ -506,7 +506,7 @@ namespace TordaRa.Tests
                 Essai.Connectee(l);
                 l.DemanderRattachement("jeton-inconnu", false);
                 Assert.True(Programme.Attendre(() => reponses.Count == 1));
-                Assert.Equal("False:Jeton d'enrôlement refusé.", reponses[0]);
+                Assert.Equal("False:licence", reponses[0]);
                 l.DemanderRattachement(Essai.Jeton(_pont), false);
                 Assert.True(Programme.Attendre(() => reponses.Count == 2));
                 Assert.Equal("True:", reponses[1]);

@@ -78,6 +78,12 @@ namespace TordaRa.Tests
                 Assert.Equal("", s.RenvoiCode(r.Challenge));
                 Assert.Equal(EtapeConnexion.Connecte, s.DeuxFacteurs(r.Challenge, " 482913 ").Etape);
                 Assert.True(s.Connecte);
+
+                // Le dernier code faux renvoie la fenêtre à l'identifiant : « Trop… ».
+                var defi = new SessionOperateur(() => b.Base).Connexion(Login, Passe).Challenge;
+                s.DeuxFacteurs(defi, "000000");
+                s.DeuxFacteurs(defi, "000000");
+                Assert.StartsWith("Trop", s.DeuxFacteurs(defi, "000000").Message);
             }
         }
 
