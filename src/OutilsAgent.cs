@@ -100,6 +100,9 @@ namespace TordaRa
             lock (_verrou) _redemarrage.Annuler();
         }
 
+        /// <summary>Appelé par les effets au moment où MachineRedemarrage lance le redémarrage, avant lui.</summary>
+        public void RedemarrageLance() { _c.RedemarrageLance(); }
+
         public void AnnoncerRedemarrage(string sp, string etat, int secondes, string message)
         {
             var m = Message(sp, "redemarrage");
@@ -305,6 +308,7 @@ namespace TordaRa
 
             public void Redemarrer(string qui)
             {
+                _outils.RedemarrageLance();
                 string raison = "Redémarrage demandé par " + OrdreOutil.NomTechnicien(qui) + " via " + TordaRa.Marque.Nom;
                 if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORDARA_SANS_SHUTDOWN")))
                 {

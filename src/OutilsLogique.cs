@@ -267,6 +267,7 @@ namespace TordaRa
         {
             // Restart and tools stay refused until the host supplies its own checks.
             RedemarrageAutorise = () => false;
+            RedemarrageLance = () => { };
             OutilsAutorise = () => false;
             Envoyer = _ => { };
             Journal = _ => { };
@@ -284,6 +285,7 @@ namespace TordaRa
         public IRedemarrageEffets Redemarrage;
         public int PidAgent;
         public Func<bool> RedemarrageAutorise; // v14 : politique poste redémarrage ≠ off
+        public Action RedemarrageLance;         // le redémarrage part : l'hôte garde ce qu'il doit retrouver après
         public Func<bool> OutilsAutorise;
         public Action<Dictionary<string, object>> Envoyer;
         public Action<string> Journal;

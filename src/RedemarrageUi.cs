@@ -74,6 +74,7 @@ namespace TordaRa
 
         public void Redemarrer(string qui)
         {
+            _outils.RedemarrageLance();
             string raison = "Redémarrage demandé par " + OrdreOutil.NomTechnicien(qui) + " via " + TordaRa.Marque.Nom;
             // L'essai présente le chemin jusqu'à l'appel sans l'exécuter (SANS_SHUTDOWN).
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORDARA_SANS_SHUTDOWN")))

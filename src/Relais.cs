@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -65,6 +66,8 @@ namespace TordaRa
         /// <summary>Sans ambiguïté à la lecture (ni I, l, O, 0, 1), comme le mot de passe fixe généré par la fenêtre.</summary>
         private const string Alphabet = "ABCDEFGHJKMNPQRSTUVWXYZabcdefghjkmnpqrstuvwxyz23456789";
         private const int IterationsFixe = 50000;
+        /// <summary>Les canaux gardés au lancement d'un redémarrage ne valent que ce temps-là.</summary>
+        private static readonly TimeSpan DureeReprises = TimeSpan.FromMinutes(10);
 
         private readonly Config _cfg;
         private readonly object _verrou = new object();
@@ -124,6 +127,7 @@ namespace TordaRa
                 Poste = new PosteLocal(),
                 PidAgent = Process.GetCurrentProcess().Id,
                 RedemarrageAutorise = () => PeutRedemarrer,
+                RedemarrageLance = GarderAutorises,
                 OutilsAutorise = () => OutilsAdminAutorises,
                 Envoyer = m => Envoyer(m),
                 Journal = Journal.Ecrire,
@@ -197,6 +201,7 @@ namespace TordaRa
             _c = c;
             _serveur = c.Serveur;
             _sansUi = sansUi;
+            RelireAutorises();
             _horloge = new Timer(_ => Tick(), null, 1000, 1000);
             Task.Run(Boucle);
         }
@@ -670,6 +675,48 @@ namespace TordaRa
                 if (raison.Length > 0) { Journal.Ecrire("rattachement refusé : " + raison); return; }
                 _c.QuitterBientot();
             });
+        }
+
+        // ---- reprise après un redémarrage ----
+
+        private static string CheminReprises { get { return Path.Combine(Journal.Dossier, "reprises.json"); } }
+
+        /// <summary>
+        /// The restart is launched: the channels authorised so far are kept with the time, so that
+        /// after it their resume tickets come back without a request, as before the restart.
+        /// </summary>
+        private void GarderAutorises()
+        {
+            var garde = new Dictionary<string, object>();
+            garde["utc"] = DateTime.UtcNow.ToString("o");
+            lock (_verrou) garde["canaux"] = new Dictionary<string, Operateur>(_autorisesAvant);
+            try
+            {
+                Directory.CreateDirectory(Journal.Dossier);
+                File.WriteAllText(CheminReprises, Json.Ecrire(garde));
+            }
+            catch (Exception e) { Journal.Ecrire("canaux autorisés non gardés : " + e.Message); }
+        }
+
+        /// <summary>Once, at start: the channels kept by a restart launched less than DureeReprises ago.</summary>
+        private void RelireAutorises()
+        {
+            if (!File.Exists(CheminReprises)) return;
+            try
+            {
+                var garde = Json.Lire(File.ReadAllText(CheminReprises));
+                File.Delete(CheminReprises);
+                DateTime le = DateTime.Parse(Json.Chaine(garde, "utc"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+                var canaux = garde["canaux"] as Dictionary<string, object>;
+                if (DateTime.UtcNow - le > DureeReprises || canaux == null) return;
+                lock (_verrou)
+                    foreach (var c in canaux)
+                    {
+                        var o = c.Value as Dictionary<string, object>;
+                        _autorisesAvant[c.Key] = new Operateur { Qui = Json.Chaine(o, "Qui"), Fiable = Json.Booleen(o, "Fiable"), Preuve = Json.Booleen(o, "Preuve") };
+                    }
+            }
+            catch (Exception e) { Journal.Ecrire("canaux autorisés non relus : " + e.Message); }
         }
 
         // ---- identité et mots de passe ----

@@ -68,12 +68,16 @@ namespace TordaRa.Tests
         }
 
         [Fact]
-        public void SansPersonneDevantLeRedemarrageVaAuBoutDuCompteARebours()
+        public void SansPersonneDevantLeRedemarrageVaAuBoutPuisLaSessionReprendAuRetour()
         {
             using (var poste = new PosteEnLigne(true, true))
             {
                 var messages = new List<MsgRedemarrage>();
-                poste.Liaison.RedemarrageRecu += m => { lock (messages) messages.Add(m); };
+                // Suivi comme Visionneuse le fait, pour son bandeau.
+                var suivi = new SuiviRedemarrage();
+                var chrono = Stopwatch.StartNew();
+                poste.Liaison.RedemarrageRecu += m => { lock (messages) { messages.Add(m); suivi.Message(m, chrono.ElapsedMilliseconds); } };
+                poste.Liaison.EtatChange += (e, d) => { lock (messages) suivi.Liaison(e, chrono.ElapsedMilliseconds); };
                 poste.Joindre();
                 poste.Liaison.Redemarrer();
                 Assert.True(Programme.Attendre(() => Compte(messages) == 1));
@@ -81,6 +85,11 @@ namespace TordaRa.Tests
                 Assert.Equal(MachineRedemarrage.CompteAReboursS, messages[0].Secondes);
                 Assert.True(Programme.Attendre(() => Programme.JournalDe(poste.Maison).Contains(
                     "[essai] redémarrage NON lancé (TORDARA_SANS_SHUTDOWN) : Redémarrage demandé par operateur@exemple.test"), 30000));
+
+                // Le poste revient : la même visionneuse reprend, sans demande à l'utilisateur du poste.
+                poste.Relancer();
+                Assert.True(Programme.Attendre(() => poste.Liaison.Etat == "connecte" && suivi.Phase == PhaseRedemarrage.Revenu, 60000),
+                    poste.Liaison.Etat + " " + suivi.Phase + "\n" + Programme.JournalDe(poste.Maison));
             }
         }
 

@@ -15,7 +15,9 @@ namespace TordaRa.Tests
     {
         public readonly PontBridge Bridge = new PontBridge();
         public readonly string Maison = Programme.NouvelleMaison();
-        public readonly Process Agent;
+        public Process Agent;
+        readonly Dictionary<string, string> _env = new Dictionary<string, string>
+            { { "TORDARA_RUN", "essai" + Guid.NewGuid().ToString("N").Substring(0, 8) }, { "TORDARA_SANS_SHUTDOWN", "1" } };
         internal readonly LiaisonVisionneuse Liaison;
 
         /// <summary>outils : redémarrage à distance et outils d'administration permis.</summary>
@@ -33,8 +35,7 @@ namespace TordaRa.Tests
                 { "consentement", "mdp" }, { "majAuto", false }, { "controle", controle },
                 { "redemarrage", outils }, { "outilsAdmin", outils },
             }));
-            Agent = Programme.Lancer("--sans-ui", Maison, new Dictionary<string, string>
-                { { "TORDARA_RUN", "essai" + Guid.NewGuid().ToString("N").Substring(0, 8) }, { "TORDARA_SANS_SHUTDOWN", "1" } });
+            Agent = Programme.Lancer("--sans-ui", Maison, _env);
             string numero = Json.Chaine(e, "numero");
             Assert.True(Programme.Attendre(() => s.Postes().Exists(p => p.Numero == numero && p.EnLigne), 60000), Programme.JournalDe(Maison));
             // Un ticket « compte » sur un poste « mdp » : autorisé sans demande d'accord.
@@ -45,6 +46,14 @@ namespace TordaRa.Tests
         {
             Liaison.Demarrer();
             Assert.True(Programme.Attendre(() => Liaison.Etat == "connecte"), Programme.JournalDe(Maison));
+        }
+
+        /// <summary>L'agent s'arrête et repart avec le même HOME, comme au retour d'un redémarrage du poste.</summary>
+        public void Relancer()
+        {
+            Agent.Kill();
+            Agent.WaitForExit();
+            Agent = Programme.Lancer("--sans-ui", Maison, _env);
         }
 
         public void Dispose()

@@ -220,6 +220,38 @@ namespace TordaRa.Tests
         }
 
         [Fact]
+        public void ApresUnRedemarrageLaRepriseDUnCanalJamaisAutoriseEstDemandee()
+        {
+            Environment.SetEnvironmentVariable("TORDARA_SANS_SHUTDOWN", "1");
+            var cfg = Essai.PosteEnService(_pont, "mdp");
+            cfg.Redemarrage = true;
+            string reprise;
+            using (var p = new PosteEssai(cfg))
+            {
+                // Personne pour répondre : refusée après son « ok », qui porte le ticket de reprise.
+                var ws = Essai.Brute(_pont.Base, new Dictionary<string, object> { { "t", "join" }, { "code", p.Id }, { "mdp", p.R.MdpTemp }, { "nom", "Brut" } });
+                reprise = Json.Chaine(Essai.Message(ws), "reprise");
+                Assert.Equal("refus", Json.Chaine(Essai.Message(ws), "t"));
+                var compte = new LiaisonVisionneuse(_pont.Base, "Tech", Json.Chaine(Essai.Op(_pont, "POST", "/op/connexion-rapide",
+                    new Dictionary<string, object> { { "numero", p.Id } }), "ticket"));
+                compte.Demarrer();
+                Essai.Connectee(compte);
+                compte.Redemarrer();
+                Assert.True(Programme.Attendre(() => File.ReadAllText(Path.Combine(Journal.Dossier, "agent.log")).Contains("redémarrage NON lancé"), 30000));
+                compte.Arreter();
+            }
+            using (var p = new PosteEssai(cfg))
+            {
+                var demandes = p.ToujoursOui();
+                var ws = Essai.Brute(_pont.Base, new Dictionary<string, object> { { "t", "join" }, { "ticket", reprise } });
+                Assert.Equal("ok", Json.Chaine(Essai.Message(ws), "t"));
+                Assert.Equal("autorise", Json.Chaine(Essai.Message(ws), "t"));
+                Assert.Equal(1, demandes());
+                ws.Abort();
+            }
+        }
+
+        [Fact]
         public void DemandeSansReponseEtMauvaisMotDePasse()
         {
             using (var p = new PosteEssai(new Config { Serveur = _pont.Base }, r => r.DelaiDemandeS = 1))
