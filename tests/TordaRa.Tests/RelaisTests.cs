@@ -277,6 +277,70 @@ namespace TordaRa.Tests
             }
         }
 
+        /// <summary>La boîte d'accord de l'enregistrement (EnregistrementUi) : l'utilisateur du poste accepte.</summary>
+        sealed class AccepteEnregistrement : IEnregistrementFenetre
+        {
+            public Relais R;
+            public bool DemanderAccord(string sp) { ThreadPool.QueueUserWorkItem(_ => R.RepondreEnregistrement(sp, true)); return true; }
+            public void Fermer(string sp) { }
+        }
+
+        /// <summary>Les messages texte de la visionneuse brute jusqu'au type t ; les trames d'écran passent.</summary>
+        static Dictionary<string, object> Jusqua(ClientWebSocket ws, string t)
+        {
+            var b = new byte[64 * 1024];
+            while (true)
+            {
+                var r = ws.ReceiveAsync(new ArraySegment<byte>(b), CancellationToken.None);
+                Assert.True(r.Wait(20000), "pas de « " + t + " »");
+                if (r.Result.MessageType != WebSocketMessageType.Text) continue;
+                var m = Json.Lire(Encoding.UTF8.GetString(b, 0, r.Result.Count));
+                if (Json.Chaine(m, "t") == t) return m;
+            }
+        }
+
+        [Fact]
+        public void EnregistrementDemandeApresLAccordDuCanal()
+        {
+            var cfg = Essai.PosteEnService(_pont, "mdp");
+            cfg.Enregistrement = true;
+            using (var p = new PosteEssai(cfg))
+            {
+                Func<ClientWebSocket> compte = () => Essai.Brute(_pont.Base, new Dictionary<string, object> { { "t", "join" },
+                    { "ticket", Json.Chaine(Essai.Op(_pont, "POST", "/op/connexion-rapide", new Dictionary<string, object> { { "numero", p.Id } }), "ticket") } });
+                // Sans fenêtre pour demander : refusé, et journalisé.
+                var ws = compte();
+                Jusqua(ws, "autorise");
+                Assert.False(Json.Booleen(Jusqua(ws, "enr"), "ok"));
+                Assert.Contains("enregistrement refusé (accord non affichable)", File.ReadAllText(Path.Combine(Journal.Dossier, "agent.log")));
+                ws.Abort();
+
+                p.R.BrancherEnregistrement(new AccepteEnregistrement { R = p.R });
+                var ws2 = compte();
+                Jusqua(ws2, "autorise");
+                Assert.True(Json.Booleen(Jusqua(ws2, "enr"), "ok"));
+                Assert.True(p.R.EnregistrementActif);
+                ws2.Abort();
+            }
+        }
+
+        [Fact]
+        public void LePosteMetFinALaSession()
+        {
+            using (var p = new PosteEssai(new Config { Serveur = _pont.Base }))
+            {
+                p.ToujoursOui();
+                var l = Essai.Visionneuse(_pont.Base, p.Id, p.R.MotDePasse);
+                Essai.Connectee(l);
+                string fin = null;
+                l.Fin += m => fin = m;
+                p.R.TerminerSession();
+                Assert.True(Programme.Attendre(() => fin != null && l.Etat == "fini"));
+                Assert.Equal("L'utilisateur du poste a mis fin à la prise en main.", fin);
+                Assert.Equal(0, p.R.Spectateurs);
+            }
+        }
+
         [Fact]
         public void MotsDePasseEtCodes()
         {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace TordaRa.Tests
@@ -88,6 +89,28 @@ namespace TordaRa.Tests
         }
 
         [Fact]
+        public void LaSessionMemoriseeReprendPuisEstRefuseeApresLaDeconnexion()
+        {
+            using (var b = new PontBridge())
+            {
+                var s = Connecter(b);
+                // Au lancement suivant, la session est rejouée depuis session-op.bin.
+                var reprise = new SessionOperateur(() => b.Base);
+                reprise.Reprendre();
+                Assert.True(reprise.Connecte);
+                Assert.Equal(Login, reprise.Email);
+
+                s.Deconnexion();
+                Assert.False(s.Connecte);
+                reprise.ChargerMoi();
+                Assert.False(reprise.Connecte);
+                var apres = new SessionOperateur(() => b.Base);
+                apres.Reprendre();
+                Assert.False(apres.Connecte);
+            }
+        }
+
+        [Fact]
         public void ChargerMoiLitUneLicenceNonPayeeQueSeulUnTestPeutChanger()
         {
             using (var b = new PontBridge())
@@ -131,6 +154,43 @@ namespace TordaRa.Tests
                 Assert.False(p.Supervise);
                 s.ChargerMoi();
                 Assert.Equal(1, s.Licence.UsagePostes);
+            }
+        }
+
+        [Fact]
+        public void UnPosteDuParcSeModifieSeMetEnFavoriPuisSeRetire()
+        {
+            using (var b = new PontBridge())
+            {
+                var s = Connecter(b);
+                string id = Json.Chaine(Enroler(b, s.Enrolement().Jeton), "id");
+                Assert.True(s.ModifierPoste(id, "Accueil", "Imprimante au fond"));
+                Assert.True(s.Favori(id, true));
+                var p = Assert.Single(s.Postes());
+                Assert.Equal("Accueil", p.Nom);
+                Assert.Equal("Imprimante au fond", p.Notes);
+                Assert.True(p.Favori);
+                Assert.True(s.Favori(id, false));
+                Assert.False(Assert.Single(s.Postes()).Favori);
+
+                Assert.Equal("", s.RetirerPoste(id));
+                Assert.Empty(s.Postes());
+                Assert.Equal("Ce poste n'est plus dans votre parc.", s.RetirerPoste(id));
+            }
+        }
+
+        [Fact]
+        public void UnTicketSupportSurUnClientRevientParmiSesTaches()
+        {
+            using (var b = new PontBridge())
+            {
+                var s = Connecter(b);
+                var client = s.ClientsSupport().First(c => c.Nom == "Cabinet Leroy");
+                Assert.Equal("", s.CreerTicketSupport(client.IdGs, client.IdClient, "Sauvegarde en échec", "Depuis lundi.", "urgente"));
+                var t = Assert.Single(s.TachesSupport(), x => x.ClientId == client.IdClient);
+                Assert.Equal("Sauvegarde en échec", t.Titre);
+                Assert.Equal("urgente", t.Urgence);
+                Assert.Equal("Le titre du ticket est vide.", s.CreerTicketSupport(client.IdGs, client.IdClient, " ", "", "normale"));
             }
         }
 
