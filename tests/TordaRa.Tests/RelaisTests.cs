@@ -117,6 +117,8 @@ namespace TordaRa.Tests
         }
 
         public static string Jeton(PontBridge pont) { return Json.Chaine(Op(pont, "GET", "/op/enrolement", null), "jeton"); }
+        /// <summary>Le ticket « compte » d'une connexion rapide de l'opérateur au poste numero.</summary>
+        public static string Ticket(PontBridge pont, string numero) { return Json.Chaine(Op(pont, "POST", "/op/connexion-rapide", new Dictionary<string, object> { { "numero", numero } }), "ticket"); }
 
         /// <summary>Un poste en service auprès de la doublure (POST /enroll), tel qu'Enroler l'enregistre.</summary>
         public static Config PosteEnService(PontBridge pont, string consentement = "toujours")
@@ -189,8 +191,7 @@ namespace TordaRa.Tests
                 var fixe = Essai.Visionneuse(_pont.Base, poste.Id, "fixe-essai-1");
                 Essai.Connectee(fixe);
                 Assert.Equal(0, demandes());
-                var compte = new LiaisonVisionneuse(_pont.Base, "Tech", Json.Chaine(Essai.Op(_pont, "POST", "/op/connexion-rapide",
-                    new Dictionary<string, object> { { "numero", poste.Id } }), "ticket"));
+                var compte = new LiaisonVisionneuse(_pont.Base, "Tech", Essai.Ticket(_pont, poste.Id));
                 compte.Demarrer();
                 Essai.Connectee(compte);
                 Assert.Equal(0, demandes());
@@ -232,8 +233,7 @@ namespace TordaRa.Tests
                 var ws = Essai.Brute(_pont.Base, new Dictionary<string, object> { { "t", "join" }, { "code", p.Id }, { "mdp", p.R.MdpTemp }, { "nom", "Brut" } });
                 reprise = Json.Chaine(Essai.Message(ws), "reprise");
                 Assert.Equal("refus", Json.Chaine(Essai.Message(ws), "t"));
-                var compte = new LiaisonVisionneuse(_pont.Base, "Tech", Json.Chaine(Essai.Op(_pont, "POST", "/op/connexion-rapide",
-                    new Dictionary<string, object> { { "numero", p.Id } }), "ticket"));
+                var compte = new LiaisonVisionneuse(_pont.Base, "Tech", Essai.Ticket(_pont, p.Id));
                 compte.Demarrer();
                 Essai.Connectee(compte);
                 compte.Redemarrer();
@@ -307,7 +307,7 @@ namespace TordaRa.Tests
             using (var p = new PosteEssai(cfg))
             {
                 Func<ClientWebSocket> compte = () => Essai.Brute(_pont.Base, new Dictionary<string, object> { { "t", "join" },
-                    { "ticket", Json.Chaine(Essai.Op(_pont, "POST", "/op/connexion-rapide", new Dictionary<string, object> { { "numero", p.Id } }), "ticket") } });
+                    { "ticket", Essai.Ticket(_pont, p.Id) } });
                 // Sans fenêtre pour demander : refusé, et journalisé.
                 var ws = compte();
                 Jusqua(ws, "autorise");
