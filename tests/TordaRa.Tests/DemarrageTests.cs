@@ -9,6 +9,8 @@ namespace TordaRa.Tests
     {
         const string Ferme = "http://127.0.0.1:9/postes";
 
+        /// <summary>Mono réécrit values.xml à chaque enregistrement du registre, la copie installée comprise :
+        /// on attend son contenu plutôt que de le lire une fois.</summary>
         static string Inscription(string maison)
         {
             string f = Path.Combine(maison, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "uninstall", "ralrenobridge", "values.xml");
@@ -34,7 +36,7 @@ namespace TordaRa.Tests
             Assert.True(Programme.Attendre(() => Programme.JournalDe(maison).Contains("ouverture ignorée (--sans-ui)")));
             Assert.Contains("installé : " + Path.Combine(dossier, "TordaRa.exe"), Programme.JournalDe(maison));
             Assert.Contains("recherche de mise à jour impossible", Programme.JournalDe(maison));
-            Assert.Contains("--desinstaller-tout --silencieux", Inscription(maison));
+            Assert.True(Programme.Attendre(() => Inscription(maison).Contains("--desinstaller-tout --silencieux")), Inscription(maison));
 
             Assert.Equal(0, Executer("--desinstaller-tout --silencieux", maison, Path.Combine(dossier, "TordaRa.exe")));
             Assert.Contains("RALRENO Bridge désinstallé", Programme.JournalDe(maison));
@@ -88,7 +90,7 @@ namespace TordaRa.Tests
             Directory.CreateDirectory(dossier);
             File.WriteAllText(Path.Combine(dossier, "marque.json"), "{\"id\":\"acme\",\"nom\":\"Acme Assistance\",\"couleur\":\"#3366FF\"}");
             Assert.Equal(0, Executer("--console --marque acme --serveur " + Ferme + " --sans-ui", maison));
-            Assert.Contains(">Acme Assistance</value>", Inscription(maison));
+            Assert.True(Programme.Attendre(() => Inscription(maison).Contains(">Acme Assistance</value>")), Inscription(maison));
             Assert.Equal("acme", File.ReadAllText(Path.Combine(dossier, "marque-id.txt")));
         }
     }
