@@ -78,7 +78,8 @@ internal sealed class Bandeau {
             F<TextBlock>("TexteArreter").Text = "Arrêter";
             if (!_place) {
                 // Une seule fois, en haut du bureau principal, jamais sur son bord.
-                System.Drawing.Rectangle zone = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
+                // The work area in WPF units, the same as Left, Top and Width at any display scaling.
+                Rect zone = SystemParameters.WorkArea;
                 Fen.WindowStartupLocation = WindowStartupLocation.Manual;
                 // Example: a work area 1920 wide at Left 0 and a window 400 wide give Left = 760,
                 // and Top sits 10 px below the work area.

@@ -122,11 +122,12 @@ namespace TordaRa {
         // Win32Exception, which is caught below.
         var psi = new ProcessStartInfo(exe, actif ? "--installer-service" : "--desinstaller-service") {
           UseShellExecute = true, Verb = "runas" };
-        var p = Process.Start(psi);
-        // Waits at most 60 s. If the child is still running, reading ExitCode throws and the
-        // generic handler returns its message. Only installation checks the code.
-        p.WaitForExit(60000);
-        if (actif && p.ExitCode != 0) return "L'installation du service n'a pas abouti (code " + p.ExitCode + ").";
+        using (var p = Process.Start(psi)) {
+          // Waits at most 60 s. If the child is still running, reading ExitCode throws and the
+          // generic handler returns its message. Only installation checks the code.
+          p.WaitForExit(60000);
+          if (actif && p.ExitCode != 0) return "L'installation du service n'a pas abouti (code " + p.ExitCode + ").";
+        }
         Journal.Ecrire("écran verrouillé : " + (actif ? "activé" : "désactivé") + " (service " + (actif ? "installé" : "désinstallé") + ")");
         return "";
       } catch (System.ComponentModel.Win32Exception) {

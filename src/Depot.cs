@@ -36,6 +36,8 @@ namespace TordaRa
             pour.ColumnDefinitions.Add(_fait);
             pour.ColumnDefinitions.Add(_reste);
             pour.Children.Add(new Border { Background = Ui.Brosse("#24FFFFFF"), CornerRadius = new CornerRadius(2), SnapsToDevicePixels = false });
+            // The track spans both columns, under the bar and the remaining part alike.
+            Grid.SetColumnSpan(pour.Children[0], 2);
             _barre = new Border { Background = Ui.Brosse("#11C562"), CornerRadius = new CornerRadius(2) };
             pour.Children.Add(_barre);
             Grid.SetColumn(_barre, 0);

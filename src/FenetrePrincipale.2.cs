@@ -313,9 +313,7 @@ namespace TordaRa
             // 2) Numéros supervisés déjà revendiqués par un poste ESET lié.
             var numsLies = new HashSet<string>();
             // Every linked ESET machine claims its BridgeNumero here, whatever its client and
-            // whatever the search. A supervised machine with a claimed number is therefore never
-            // listed on its own, even when its ESET counterpart is filtered out by the search or
-            // filed under another client.
+            // whatever the search.
             foreach (var p in _postesEset)
                 if (p.Lie) numsLies.Add(p.BridgeNumero);
 
@@ -348,9 +346,9 @@ namespace TordaRa
             foreach (var p in _postes)
             {
                 if (!p.Supervise) continue;
-                // Only nine-character numbers are skipped, which matches the rule used to build
-                // supIdx.
-                if (p.Numero.Length == 9 && numsLies.Contains(p.Numero)) continue; // déjà fusionné ci-dessus
+                // Only a machine merged into a row above is skipped. One whose ESET counterpart is
+                // filtered out by the search or filed under another client is listed on its own.
+                if (p.Numero.Length == 9 && supVus.Contains(p.Numero)) continue; // déjà fusionné ci-dessus
                 string c = (p.Client ?? "").Trim().Length > 0 ? p.Client.Trim() : "(sans client)";
                 if (!string.Equals(c, client, StringComparison.CurrentCultureIgnoreCase)) continue;
                 if (!match(p.Nom + " " + p.Numero + " " + p.Os + " " + p.Machine)) continue;

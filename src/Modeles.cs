@@ -430,7 +430,7 @@ namespace TordaRa
                 using (Stream flux = Marque.LogoPng != null ? (Stream)new MemoryStream(Marque.LogoPng)
                     : Assembly.GetExecutingAssembly().GetManifestResourceStream("TordaRa.logo.png"))
                     if (flux != null)
-                        Controls.Add(new Forms.PictureBox { Image = Image.FromStream(flux), SizeMode = Forms.PictureBoxSizeMode.Zoom, Left = 26, Top = 22, Width = 66, Height = 66 });
+                        Controls.Add(new Forms.PictureBox { Image = new Bitmap(Image.FromStream(flux)), SizeMode = Forms.PictureBoxSizeMode.Zoom, Left = 26, Top = 22, Width = 66, Height = 66 });
             }
             catch { }
             Controls.Add(Texte(Marque.Nom, 106, 24, 420, 42, 19F, FontStyle.Bold, Color.FromArgb(234, 241, 248)));

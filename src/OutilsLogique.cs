@@ -271,8 +271,8 @@ namespace TordaRa
             OutilsAutorise = () => false;
             Envoyer = _ => { };
             Journal = _ => { };
-            // The default time base is Environment.TickCount, in milliseconds.
-            Maintenant = () => Environment.TickCount;
+            // The default time base is the monotonic clock, in milliseconds, which does not wrap.
+            Maintenant = UiOutils.Mono;
             // By default the background action runs inline on the calling thread.
             EnArriere = a => a();
             Attendre = ms => System.Threading.Thread.Sleep(ms);

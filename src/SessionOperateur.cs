@@ -195,6 +195,7 @@ namespace TordaRa
                 // tranche des son premier appel.
                 _profilBridge = true;
                 _profilSupport = false;
+                _supportDispoBrut = false;
             }
             Journal.Ecrire("compte RALRENO connecté");
             // The order matters. The cookie is saved first, then the profile is loaded, then the

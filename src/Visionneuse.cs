@@ -622,7 +622,8 @@ namespace TordaRa
                         await Fen.Dispatcher.InvokeAsync(() => MontrerZones(t.Zones, tuiles, t.Donnees.Length));
                     }
                 }
-                catch (Exception) { return; }
+                // A frame that cannot be drawn is acknowledged as skipped, and the loop goes on.
+                catch (Exception) { _l.Accuser(t.Numero, true); continue; }
                 // Each frame is acknowledged only after it has been drawn.
                 _l.Accuser(t.Numero, false);
             }
@@ -869,8 +870,8 @@ namespace TordaRa
             PressePapiers(k, mods, bas, e.IsRepeat);
             // Printable keys without Ctrl, Alt or Windows are left to Texte, which sends them as
             // characters, and their key event stays unhandled so WPF still produces the text.
-            // Modifier keys always go as keys.
-            if (!EstModificateur(vk) && EstImprimable(k) && !envoyerParScancode) return;
+            // Modifier keys always go as keys, and so does the release of a key sent down as a key.
+            if (!EstModificateur(vk) && EstImprimable(k) && !envoyerParScancode && (bas || !_appuyees.Contains(vk))) return;
             // _appuyees records what is held on the device, so Relacher can release everything
             // when focus leaves.
             if (bas) _appuyees.Add(vk);

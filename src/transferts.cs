@@ -172,7 +172,9 @@ namespace TordaRa {
 
         private void VerifierFinEnvoi(Transfert t)
         {
-            // Acquittes is incremented with Interlocked on the thread that handles acks.
+            // Acquittes is incremented with Interlocked on the thread that handles acks. Both that
+            // thread and the sending task call this, so the check and the change share Echouer's lock.
+            lock (t)
             if (t.EnvoiFini && Volatile.Read(ref t.Acquittes) >= t.Total && t.Etat == EtatTransfert.EnCours)
             {
                 t.Fait = t.Taille; t.Etat = EtatTransfert.Termine; Liberer(t); Signaler(t);
@@ -187,9 +189,10 @@ namespace TordaRa {
             if (t == null || t.Sens != SensTransfert.Reception || t.Etat != EtatTransfert.Attente) return;
             try
             {
-                t.Chemin = chemin;
-                // CreateNew fails if the file already exists.
+                // CreateNew fails if the file already exists. Chemin is set only once the file is
+                // ours, so Echouer never deletes a file that was already there.
                 t.Flux = new FileStream(chemin, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                t.Chemin = chemin;
             }
             catch (Exception ex) { Echouer(t, "Enregistrement impossible : " + ex.Message, true); return; }
             t.Etat = EtatTransfert.EnCours;

@@ -36,6 +36,14 @@ namespace TordaRa.Tests
             Assert.Equal(EtatTransfert.Annule, recu.Etat);
             Assert.Contains("f_stop", canal.Envois);
 
+            // Un fichier qui existe déjà à l'emplacement choisi n'est ni remplacé ni effacé.
+            string existant = Path.Combine(Programme.NouvelleMaison(), "a.txt");
+            File.WriteAllText(existant, "déjà là");
+            t.TraiterTexte(Offre(5));
+            t.Accepter(5, existant);
+            Assert.Equal(EtatTransfert.Erreur, t.Liste().Find(x => x.Id == 5).Etat);
+            Assert.Equal("déjà là", File.ReadAllText(existant));
+
             t.ToutAbandonner("Liaison interrompue.");
             Assert.Equal(EtatTransfert.Erreur, t.Liste().Find(x => x.Id == 3).Etat);
             Assert.Equal(EtatTransfert.Annule, recu.Etat);
