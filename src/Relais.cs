@@ -631,7 +631,7 @@ namespace TordaRa
             catch (Exception e) { Journal.Ecrire("relais : " + e.Message); }
         }
 
-        /// <summary>As TordaRa.Inventory.cs decides: never for a guest, and not again while unchanged.</summary>
+        /// <summary>As Inventaire.cs decides: never for a guest, and not again while unchanged.</summary>
         private void Inventorier()
         {
             if (Interlocked.Exchange(ref _inventaireEnCours, 1) == 1) return;
