@@ -395,7 +395,7 @@ namespace TordaRa {
             ann.Click += delegate { fen.DialogResult = false; };
             // The window has no frame, so it is dragged from the border or a text block; DragMove
             // throws if the button is already released, and that error is ignored.
-            fen.MouseLeftButtonDown += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { var c = e.OriginalSource as System.Windows.Controls.Border; if (c != null || e.OriginalSource is System.Windows.Controls.TextBlock) { try { fen.DragMove(); } catch { } } };
+            fen.MouseLeftButtonDown += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { if (e.OriginalSource is System.Windows.Controls.Border || e.OriginalSource is System.Windows.Controls.TextBlock) { try { fen.DragMove(); } catch { } } };
             fen.Loaded += delegate { pwd.Focus(); };
             // Modal; Escape or Annuler leaves res null.
             fen.ShowDialog();

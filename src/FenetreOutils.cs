@@ -162,7 +162,7 @@ namespace TordaRa
         {
             TextBlock t = F<TextBlock>("TexteEtat");
             t.Text = texte;
-            t.Foreground = (Brush)Ui.Brosse(erreur ? "#F0605A" : "#93A3B6");
+            t.Foreground = Ui.Brosse(erreur ? "#F0605A" : "#93A3B6");
         }
     }
 
@@ -316,7 +316,7 @@ namespace TordaRa
         {
             TextBlock t = F<TextBlock>("TexteEtat");
             t.Text = texte;
-            t.Foreground = (Brush)Ui.Brosse(erreur ? "#F0605A" : "#93A3B6");
+            t.Foreground = Ui.Brosse(erreur ? "#F0605A" : "#93A3B6");
         }
 
         private void Terminer()

@@ -5,7 +5,6 @@ namespace TordaRa {
     using System.Windows.Controls;
     using System.Windows.Media;
     using System.Windows.Threading;
-    using Geometrie = System.Windows.ResizeMode;
     using System.Collections.Generic;
 
     internal sealed partial class FenetrePrincipale {
@@ -17,30 +16,30 @@ namespace TordaRa {
             Window dlg = new Window {
                 Width = 470, SizeToContent = SizeToContent.Height, Title = "Renommer le poste",
                 Owner = Fen, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                WindowStyle = WindowStyle.None, ResizeMode = Geometrie.NoResize, ShowInTaskbar = false,
+                WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
                 Background = Ui.Brosse("#0E1B27"), Foreground = Ui.Brosse("#EAF1F8"),
                 FontFamily = Fen.FontFamily, FontSize = 14
             };
             dlg.Resources.MergedDictionaries.Add(dico);
-            StackPanel p1 = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
-            p1.Children.Add(new TextBlock { Text = "Nom et description du poste", Style = (Style)dico["Titre2"], Margin = new Thickness(0, 0, 0, 2) });
+            StackPanel pile = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+            pile.Children.Add(new TextBlock { Text = "Nom et description du poste", Style = (Style)dico["Titre2"], Margin = new Thickness(0, 0, 0, 2) });
             string hote = p.Hostname.Length > 0 ? p.Hostname : p.Machine;
-            p1.Children.Add(new TextBlock {
+            pile.Children.Add(new TextBlock {
                 Text = "Le nom affiché est libre ; le nom de la machine" + (hote.Length > 0 ? " (" + hote + ")" : "") + " est conservé.",
                 Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 14), TextWrapping = TextWrapping.Wrap
             });
-            p1.Children.Add(new TextBlock { Text = "Nom affiché", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
+            pile.Children.Add(new TextBlock { Text = "Nom affiché", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
             TextBox champNom = new TextBox { Style = (Style)dico["ChampTexte"], MaxLength = 80, Text = p.Nom, Margin = new Thickness(0, 0, 0, 12) };
-            p1.Children.Add(champNom);
-            p1.Children.Add(new TextBlock { Text = "Description (facultatif)", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
+            pile.Children.Add(champNom);
+            pile.Children.Add(new TextBlock { Text = "Description (facultatif)", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
             TextBox champNotes = new TextBox {
                 Style = (Style)dico["ChampTexte"], MaxLength = 2000, Text = p.Notes,
                 Margin = new Thickness(0, 0, 0, 16), TextWrapping = TextWrapping.Wrap,
                 AcceptsReturn = true, MinLines = 2, MaxLines = 5, VerticalScrollBarVisibility = ScrollBarVisibility.Auto
             };
-            p1.Children.Add(champNotes);
+            pile.Children.Add(champNotes);
             TextBlock msg = new TextBlock { Style = (Style)dico["Erreur"], Margin = new Thickness(0, 0, 0, 10), Visibility = Visibility.Collapsed };
-            p1.Children.Add(msg);
+            pile.Children.Add(msg);
             Grid boutons = new Grid();
             boutons.ColumnDefinitions.Add(new ColumnDefinition());
             boutons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
@@ -49,7 +48,7 @@ namespace TordaRa {
             Button ok = new Button { Content = "Enregistrer", Style = (Style)dico["BtnPrimaire"] };
             Grid.SetColumn(annuler, 0); Grid.SetColumn(ok, 2);
             boutons.Children.Add(annuler); boutons.Children.Add(ok);
-            p1.Children.Add(boutons);
+            pile.Children.Add(boutons);
             annuler.Click += delegate { dlg.Close(); };
             ok.Click += delegate {
                 string nom = champNom.Text.Trim();
@@ -79,7 +78,7 @@ namespace TordaRa {
                     } catch { }
                 });
             };
-            dlg.Content = p1;
+            dlg.Content = pile;
             dlg.ShowDialog();
         }
 
@@ -146,26 +145,26 @@ namespace TordaRa {
                 Width = 460, SizeToContent = SizeToContent.Height,
                 Title = "Déplacer le poste", Owner = Fen,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                WindowStyle = WindowStyle.None, ResizeMode = Geometrie.NoResize, ShowInTaskbar = false,
+                WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
                 Background = Ui.Brosse("#0E1B27"), Foreground = Ui.Brosse("#EAF1F8"),
                 FontFamily = Fen.FontFamily, FontSize = 14
             };
             dlg.Resources.MergedDictionaries.Add(dico);
-            StackPanel p2 = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
-            p2.Children.Add(new TextBlock { Text = "Ranger « " + (p.Nom.Length > 0 ? p.Nom : "ce poste") + " »", Style = (Style)dico["Titre2"], Margin = new Thickness(0, 0, 0, 2) });
-            p2.Children.Add(new TextBlock { Text = "Choisissez un dossier de votre carnet, ou créez-en un.", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 14), TextWrapping = TextWrapping.Wrap });
-            p2.Children.Add(new TextBlock { Text = "Dossier", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
+            StackPanel pile = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
+            pile.Children.Add(new TextBlock { Text = "Ranger « " + (p.Nom.Length > 0 ? p.Nom : "ce poste") + " »", Style = (Style)dico["Titre2"], Margin = new Thickness(0, 0, 0, 2) });
+            pile.Children.Add(new TextBlock { Text = "Choisissez un dossier de votre carnet, ou créez-en un.", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 14), TextWrapping = TextWrapping.Wrap });
+            pile.Children.Add(new TextBlock { Text = "Dossier", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
             ComboBox combo = new ComboBox { Margin = new Thickness(0, 0, 0, 12) };
             combo.Items.Add("(Racine — aucun dossier)");
             foreach (string d in DossiersPersoConnus()) combo.Items.Add(d);
             string cur = (p.Client ?? "").Trim();
             combo.SelectedItem = cur.Length > 0 && combo.Items.Contains(cur) ? cur : "(Racine — aucun dossier)";
-            p2.Children.Add(combo);
-            p2.Children.Add(new TextBlock { Text = "ou nouveau dossier (« Client » ou « Client/Site »)", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
+            pile.Children.Add(combo);
+            pile.Children.Add(new TextBlock { Text = "ou nouveau dossier (« Client » ou « Client/Site »)", Style = (Style)dico["Petit"], Margin = new Thickness(0, 0, 0, 4) });
             TextBox champNouveau = new TextBox { Style = (Style)dico["ChampTexte"], MaxLength = 120, Margin = new Thickness(0, 0, 0, 16) };
-            p2.Children.Add(champNouveau);
+            pile.Children.Add(champNouveau);
             TextBlock msg = new TextBlock { Style = (Style)dico["Erreur"], Margin = new Thickness(0, 0, 0, 10), Visibility = Visibility.Collapsed };
-            p2.Children.Add(msg);
+            pile.Children.Add(msg);
             Grid boutons = new Grid();
             boutons.ColumnDefinitions.Add(new ColumnDefinition());
             boutons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
@@ -174,7 +173,7 @@ namespace TordaRa {
             Button ok = new Button { Content = "Déplacer", Style = (Style)dico["BtnPrimaire"] };
             Grid.SetColumn(annuler, 0); Grid.SetColumn(ok, 2);
             boutons.Children.Add(annuler); boutons.Children.Add(ok);
-            p2.Children.Add(boutons);
+            pile.Children.Add(boutons);
             annuler.Click += delegate { dlg.Close(); };
             ok.Click += delegate {
                 string nouveau = champNouveau.Text.Trim().Trim('/');
@@ -184,7 +183,7 @@ namespace TordaRa {
                 dlg.Close();
                 AffecterPosteDossier(p, chemin);
             };
-            dlg.Content = new Border { BorderBrush = Ui.Brosse("#24FFFFFF"), BorderThickness = new Thickness(1), Child = p2 };
+            dlg.Content = new Border { BorderBrush = Ui.Brosse("#24FFFFFF"), BorderThickness = new Thickness(1), Child = pile };
             dlg.ShowDialog();
         }
 

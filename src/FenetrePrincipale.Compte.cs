@@ -113,7 +113,7 @@ namespace TordaRa
             foreach (var cle in new[] { "poste", "acces", "compte", "app" })
             {
                 var pastille = (Border)E("Nav" + char.ToUpper(cle[0]) + cle.Substring(1));
-                pastille.Background = cle == r ? (Brush)Ui.Brosse("#15283D") : Brushes.Transparent;
+                pastille.Background = cle == r ? Ui.Brosse("#15283D") : Brushes.Transparent;
             }
             // la grille des rubriques défile seule : on borne sa hauteur à la zone visible
             MajHauteurRubriques();
@@ -608,20 +608,19 @@ namespace TordaRa
             {
                 foreach (string m in _c.Operateur.MachinesDisponibles())
                 {
-                    string nom = m;
-                    if (nom.StartsWith("["))
+                    if (m.StartsWith("["))
                     {
                         string machine = m.Substring(m.IndexOf(']') + 1);
                         if (machine.Length > 0) machineLocale = machine;
                     }
-                    else machines.Add(new PosteEset { Nom = nom });
-                    if (nom.Length >= 34)
+                    else machines.Add(new PosteEset { Nom = m });
+                    if (m.Length >= 34)
                     {
-                        int i = nom.IndexOf(']');
-                        if (i > 0 && i + 1 < nom.Length)
+                        int i = m.IndexOf(']');
+                        if (i > 0 && i + 1 < m.Length)
                         {
-                            string bureauId = _c.Operateur.IdentifiantOf(nom.Substring(i + 1));
-                            machines.Add(new PosteEset { Nom = nom.Substring(i + 1), Bureau = bureauId, Os = "Bridge", LocalUuid = nom.Substring(1, i - 1) });
+                            string bureauId = _c.Operateur.IdentifiantOf(m.Substring(i + 1));
+                            machines.Add(new PosteEset { Nom = m.Substring(i + 1), Bureau = bureauId, Os = "Bridge", LocalUuid = m.Substring(1, i - 1) });
                         }
                     }
                 }
@@ -655,7 +654,7 @@ namespace TordaRa
                         var detail = new System.Collections.Generic.List<string>();
                         if (pm.Client.Length > 0) detail.Add(pm.Client);
                         if (pm.Os.Length > 0) detail.Add(pm.Os);
-                        if (pm.BridgeNumero.Length == 9) detail.Add(pm.BridgeNumero == numero ? "déjà rattaché à ce poste" : "déjà lié à " + Ui.Formate(pm.BridgeNumero));
+                        if (pm.Lie) detail.Add(pm.BridgeNumero == numero ? "déjà rattaché à ce poste" : "déjà lié à " + Ui.Formate(pm.BridgeNumero));
                         var ligne = ligneChoix(pm.Nom.Length > 0 ? pm.Nom : pm.Uuid, string.Join("  ·  ", detail.ToArray()), selM[0] == pm);
                         ligne.MouseLeftButtonUp += delegate { selM[0] = pm; majBoutons(); redessiner(); };
                         liste.Children.Add(ligne);
@@ -684,7 +683,7 @@ namespace TordaRa
             majBoutons();
             redessiner();
             // Le choix et les listes de l'API passent par le dialogue « attribuer ce poste ».
-            var attribution = new ce { acx = this, dlg = dlg, idPoste = idPoste, numero = numero, machineLocale = machineLocale,
+            var attribution = new AttributionPoste { fenetre = this, dlg = dlg, idPoste = idPoste, numero = numero, machineLocale = machineLocale,
                 modeMachine = modeMachine, selM = selM, selC = selC, machines = machines, clients = clients,
                 ok = ok, msg = msg, majBoutons = majBoutons, redessiner = redessiner };
             ok.Click += attribution.Attribuer;

@@ -384,18 +384,18 @@ namespace TordaRa
 
         // ========================== Arbre des postes ==========================
 
-        private static bool EstDansBouton(DependencyObject obj, DependencyObject stop)
+        private static bool EstDansBouton(DependencyObject element, DependencyObject stop)
         {
-            while (obj != null && !ReferenceEquals(obj, stop))
+            while (element != null && !ReferenceEquals(element, stop))
             {
-                if (obj is System.Windows.Controls.Primitives.ButtonBase) return true;
+                if (element is System.Windows.Controls.Primitives.ButtonBase) return true;
                 DependencyObject parent = null;
                 // The visual parent is used for visual elements. Content elements such as Run have
                 // no visual parent, so the logical parent is tried instead.
-                if (obj is System.Windows.Media.Visual || obj is System.Windows.Media.Media3D.Visual3D)
-                    try { parent = VisualTreeHelper.GetParent(obj); } catch { }
-                if (parent == null) parent = LogicalTreeHelper.GetParent(obj);
-                obj = parent;
+                if (element is System.Windows.Media.Visual || element is System.Windows.Media.Media3D.Visual3D)
+                    try { parent = VisualTreeHelper.GetParent(element); } catch { }
+                if (parent == null) parent = LogicalTreeHelper.GetParent(element);
+                element = parent;
             }
             return false;
         }
@@ -492,7 +492,7 @@ namespace TordaRa
             return btn;
         }
 
-        // ============================ Dialregue ============================
+        // ============================ Dialogue ============================
 
         private string DemanderTexte(string titre, string invite, string boutonOk)
         {
@@ -538,11 +538,11 @@ namespace TordaRa
             string[] res = { null };
             // The text is returned untrimmed and may be empty. The caller decides what counts as a
             // valid value.
-            Action valider0 = () => { res[0] = champ.Text; dlg.Close(); };
+            Action validerSaisie = () => { res[0] = champ.Text; dlg.Close(); };
             annuler.Click += (s, e) => dlg.Close();
-            valider.Click += (s, e) => valider0();
+            valider.Click += (s, e) => validerSaisie();
             // Return validates just as the button does, and Escape closes without a value.
-            champ.KeyDown += (s, e) => { if (e.Key == Key.Return) valider0(); else if (e.Key == Key.Escape) dlg.Close(); };
+            champ.KeyDown += (s, e) => { if (e.Key == Key.Return) validerSaisie(); else if (e.Key == Key.Escape) dlg.Close(); };
             // Focus is given once the field is loaded into the window, so typing can start right
             // away.
             champ.Loaded += (s, e) => champ.Focus();
@@ -590,16 +590,14 @@ namespace TordaRa
                 // Runs on a pool thread. Any exception from CreerDossier is swallowed and replaced
                 // by default(InfoDossiers), so nothing is thrown to the caller.
                 try { res = _c.Operateur.CreerDossier(nom, support); } catch { res = default(InfoDossiers); }
-                // The UI lambda below reads this copy of the result.
-                InfoDossiers resF = res;
                 try
                 {
                     // Updates to the tree and to _ouverts are sent back to the window's
                     // dispatcher. BeginInvoke does not wait for them to run.
                     Fen.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        if (!resF.Ok) { Toast("Dossier non créé.", true); return; }
-                        AppliquerDossiers(resF);
+                        if (!res.Ok) { Toast("Dossier non créé.", true); return; }
+                        AppliquerDossiers(res);
                         // déplier le chemin du nouveau dossier
                         string acc = "";
                         // Expands every ancestor of the new path. For example, "Clients/Acme/Site

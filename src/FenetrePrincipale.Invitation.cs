@@ -160,10 +160,10 @@ namespace TordaRa
             }
             else
             {
-                string chosi = ChoisirClientPourInvitation();
+                string choisi = ChoisirClientPourInvitation();
                 // Fermé sans rien choisir (croix ou « Annuler », résultat null) : aucune invitation.
-                if (chosi == null) return;
-                dossier = chosi.Trim();
+                if (choisi == null) return;
+                dossier = choisi.Trim();
             }
             // Disabled while the background request runs and re-enabled on the UI thread when it
             // answers.
@@ -171,7 +171,7 @@ namespace TordaRa
             System.Threading.ThreadPool.QueueUserWorkItem(delegate
             {
                 InfoDossiers arbo = default(InfoDossiers);
-                InfoInvitation i;
+                InfoInvitation invitation;
                 try
                 {
                     // Dossier = du texte libre : on le matérialise dans l'arborescence AVANT de
@@ -184,11 +184,9 @@ namespace TordaRa
                         try { arbo = _c.Operateur.CreerDossier(dossier, true); }
                         catch { /* le lien et la suite gardent leur chemin */ }
                     }
-                    i = _c.Operateur.CreerInvitation(dossier, "");
+                    invitation = _c.Operateur.CreerInvitation(dossier, "");
                 }
-                catch (Exception ex) { i = new InfoInvitation { Erreur = ex.Message }; }
-                var r = i;
-                var a = arbo;
+                catch (Exception ex) { invitation = new InfoInvitation { Erreur = ex.Message }; }
                 try
                 {
                     // This code runs on a pool thread, so the button and the tree may only be
@@ -198,9 +196,9 @@ namespace TordaRa
                         B("BtnInviterPoste").IsEnabled = true;
                         // The tree is refreshed only when the folder was actually created. An
                         // empty folder name never reaches this branch.
-                        if (a.Ok)
+                        if (arbo.Ok)
                         {
-                            AppliquerDossiers(a);
+                            AppliquerDossiers(arbo);
                             // Déplier toute la chaîne d'ancêtres + le dossier lui-même : le client
                             // tout juste créé apparaît ouvert dans l'arborescence, prêt à accueillir
                             // le poste qu'on s'apprête à inviter.
@@ -218,8 +216,8 @@ namespace TordaRa
                             RemplirArbre();
                         }
                         // Falls back to a generic message when the error text is null or empty.
-                        if (!r.Ok) { Toast(r.Erreur != null && r.Erreur.Length > 0 ? r.Erreur : "Lien non créé.", true); return; }
-                        MontrerLienInvitation(r.Lien, dossier);
+                        if (!invitation.Ok) { Toast(invitation.Erreur != null && invitation.Erreur.Length > 0 ? invitation.Erreur : "Lien non créé.", true); return; }
+                        MontrerLienInvitation(invitation.Lien, dossier);
                     }));
                 }
                 catch { }
@@ -248,10 +246,10 @@ namespace TordaRa
             var pile = new StackPanel { Margin = new Thickness(24, 20, 24, 20) };
             pile.Children.Add(new TextBlock { Text = "Lien d'invitation", Style = (Style)res["Titre2"], Margin = new Thickness(0, 0, 0, 6) });
             // The client sentence is shown only when the folder is non-empty after trimming.
-            string rg = (dossier != null && dossier.Trim().Length > 0) ? "Les postes invités seront rattachés au client « " + dossier.Trim() + " ». " : "";
+            string phraseClient = (dossier != null && dossier.Trim().Length > 0) ? "Les postes invités seront rattachés au client « " + dossier.Trim() + " ». " : "";
             pile.Children.Add(new TextBlock
             {
-                Text = rg + "Transmettez ce lien à la personne sur le nouveau poste (e-mail, message). Il reste valable pour ajouter plusieurs postes, et peut être révoqué depuis le parc.",
+                Text = phraseClient + "Transmettez ce lien à la personne sur le nouveau poste (e-mail, message). Il reste valable pour ajouter plusieurs postes, et peut être révoqué depuis le parc.",
                 Style = (Style)res["Petit"], TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12)
             });
             var champ = new TextBox { Text = lien, Style = (Style)res["ChampTexte"], IsReadOnly = true, Margin = new Thickness(0, 0, 0, 16) };
@@ -347,21 +345,21 @@ namespace TordaRa
             // inconnue », pas « poste sain »)
             if (p.ASante)
             {
-                var bouts2 = new List<string>();
+                var boutsSante = new List<string>();
                 // A negative value means CPU load was not reported, and the metric is left out.
-                if (p.Cpu >= 0) bouts2.Add("CPU " + (int)Math.Round(p.Cpu) + " %");
+                if (p.Cpu >= 0) boutsSante.Add("CPU " + (int)Math.Round(p.Cpu) + " %");
                 var plein = p.DisquePlusRempli;
                 // "0.#" keeps at most one decimal in the current culture. For example, 12.46 gives
                 // "12.5" and 237.0 gives "237".
-                if (plein != null) bouts2.Add("Disque " + plein.Lettre + ": " + plein.LibreGo.ToString("0.#") + " / " + plein.TotalGo.ToString("0.#") + " Go libres");
+                if (plein != null) boutsSante.Add("Disque " + plein.Lettre + ": " + plein.LibreGo.ToString("0.#") + " / " + plein.TotalGo.ToString("0.#") + " Go libres");
                 // Used-memory percentage, guarded against a zero total. For example, 8192 MB total
                 // with 2048 MB free gives 6144 × 100 / 8192 = 75 %.
-                if (p.RamTotalMo > 0) bouts2.Add("RAM " + (int)Math.Round((p.RamTotalMo - p.RamLibreMo) * 100.0 / p.RamTotalMo) + " %");
+                if (p.RamTotalMo > 0) boutsSante.Add("RAM " + (int)Math.Round((p.RamTotalMo - p.RamLibreMo) * 100.0 / p.RamTotalMo) + " %");
                 // When no metric is usable, no line is added rather than an empty one.
-                if (bouts2.Count > 0)
+                if (boutsSante.Count > 0)
                     pileNom.Children.Add(new TextBlock
                     {
-                        Text = string.Join("  ·  ", bouts2.ToArray()),
+                        Text = string.Join("  ·  ", boutsSante.ToArray()),
                         Foreground = Ui.Brosse(p.SurConsommation ? "#F0A52A" : "#7E8EA0"),
                         FontSize = 11.5,
                         TextTrimming = TextTrimming.CharacterEllipsis,
@@ -493,9 +491,9 @@ namespace TordaRa
                     carte.ContextMenu.Items.Add(affecter);
                 }
                 carte.ContextMenu.Items.Add(new Separator());
-                var retirer2 = new MenuItem { Header = "Retirer ce poste…" };
-                retirer2.Click += delegate { RetirerPosteUi(p); };
-                carte.ContextMenu.Items.Add(retirer2);
+                var retirerPoste = new MenuItem { Header = "Retirer ce poste…" };
+                retirerPoste.Click += delegate { RetirerPosteUi(p); };
+                carte.ContextMenu.Items.Add(retirerPoste);
                 carte.ToolTip = p.Supervise
                     ? "Clic : détails  ·  clic droit : renommer ou retirer"
                     : "Clic : détails  ·  clic droit : renommer, ranger ou retirer  ·  glisser vers un dossier";

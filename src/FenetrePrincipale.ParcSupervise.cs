@@ -33,7 +33,6 @@ namespace TordaRa
                 InfoDossiers res;
                 try { res = _c.Operateur.CreerDossier(nom, true); }
                 catch { res = default(InfoDossiers); }
-                string cree = nom;
                 try
                 {
                     // Any exception from posting to the window's dispatcher is swallowed, and in
@@ -46,9 +45,9 @@ namespace TordaRa
                         AppliquerDossiers(res);
                         // The new client is selected through its "cli:" key, so the refilled
                         // directory opens on it.
-                        _selDossier = "cli:" + cree;
+                        _selDossier = "cli:" + nom;
                         RemplirRepertoire();
-                        Toast("Client « " + cree + " » créé.", false);
+                        Toast("Client « " + nom + " » créé.", false);
                     }));
                 }
                 catch { }
@@ -151,7 +150,7 @@ namespace TordaRa
                 return string.Compare(a, b, StringComparison.CurrentCultureIgnoreCase);
             });
             T("RepTitreDossier").Text = "Machines ESET  (" + postes.Count + ")";
-            var liste2 = E("RepListe") as StackPanel; liste2.Children.Clear();
+            var pile = E("RepListe") as StackPanel; pile.Children.Clear();
             foreach (var client in noms)
             {
                 var posteClient = parClient[client];
@@ -167,16 +166,16 @@ namespace TordaRa
                 // Collapse state is ignored while a search is active, so matching machines are
                 // never hidden inside a folded group.
                 bool replieGroupe = _esetReplie.Contains(client) && q.Length == 0;
-                liste2.Children.Add(EnteteGroupeEset(client, posteClient, replieGroupe));
+                pile.Children.Add(EnteteGroupeEset(client, posteClient, replieGroupe));
                 if (replieGroupe) continue;
-                foreach (var p in posteClient) liste2.Children.Add(LignePosteEset(p));
+                foreach (var p in posteClient) pile.Children.Add(LignePosteEset(p));
             }
-            bool exposeEset = postes.Count == 0;
-            T("RepVide").Visibility = exposeEset ? Visibility.Visible : Visibility.Collapsed;
+            bool vide = postes.Count == 0;
+            T("RepVide").Visibility = vide ? Visibility.Visible : Visibility.Collapsed;
             // The message tells apart an account with no ESET machines from a search with no
             // match.
             T("RepVide").Text = _postesEset.Count == 0 ? "Aucune machine supervisée (ESET) pour ce compte." : "Aucune machine ne correspond.";
-            E("RepListe").Visibility = exposeEset ? Visibility.Collapsed : Visibility.Visible;
+            E("RepListe").Visibility = vide ? Visibility.Collapsed : Visibility.Visible;
         }
 
         /// <summary>En-tête repliable d'un groupe ESET : nom du client + compteur de machines
@@ -238,27 +237,27 @@ namespace TordaRa
 
         private void RemplirClientsSupport(string q)
         {
-            var parClient = new List<ClientSupport>();
+            var clients = new List<ClientSupport>();
             foreach (var a in _clientsSupport)
             {
                 // Only Nom and Tenant are searched. q must already be lower-cased.
                 if (q.Length > 0 && !(a.Nom + " " + a.Tenant).ToLowerInvariant().Contains(q)) continue;
-                parClient.Add(a);
+                clients.Add(a);
             }
-            parClient.Sort(delegate(ClientSupport a, ClientSupport b)
+            clients.Sort(delegate(ClientSupport a, ClientSupport b)
             {
                 // Alertes en tête, puis alphabétique.
                 return a.Alerte == b.Alerte
                     ? string.Compare(a.Nom, b.Nom, StringComparison.CurrentCultureIgnoreCase)
                     : (a.Alerte ? -1 : 1);
             });
-            T("RepTitreDossier").Text = "Clients supervisés  (" + parClient.Count + ")";
-            var liste2 = E("RepListe") as StackPanel; liste2.Children.Clear();
-            foreach (var a in parClient) liste2.Children.Add(LigneClientSupport(a));
-            bool expose = parClient.Count == 0;
-            T("RepVide").Visibility = expose ? Visibility.Visible : Visibility.Collapsed;
+            T("RepTitreDossier").Text = "Clients supervisés  (" + clients.Count + ")";
+            var pile = E("RepListe") as StackPanel; pile.Children.Clear();
+            foreach (var a in clients) pile.Children.Add(LigneClientSupport(a));
+            bool vide = clients.Count == 0;
+            T("RepVide").Visibility = vide ? Visibility.Visible : Visibility.Collapsed;
             T("RepVide").Text = _clientsSupport.Count == 0 ? "Aucun client supervisé pour ce compte." : "Aucun client ne correspond.";
-            E("RepListe").Visibility = expose ? Visibility.Collapsed : Visibility.Visible;
+            E("RepListe").Visibility = vide ? Visibility.Collapsed : Visibility.Visible;
         }
 
         /// <summary>Répertoire centré sur un client : une fiche ESET par poste, les postes

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 
 namespace TordaRa
 {
@@ -19,8 +18,8 @@ namespace TordaRa
             // details (star), last contact (auto), buttons (auto).
             var carte = new Border
             {
-                Background = (Brush)Ui.Brosse("#0FFFFFFF"),
-                BorderBrush = (Brush)Ui.Brosse("#24FFFFFF"),
+                Background = Ui.Brosse("#0FFFFFFF"),
+                BorderBrush = Ui.Brosse("#24FFFFFF"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(14, 10, 14, 10),
@@ -40,7 +39,7 @@ namespace TordaRa
             {
                 Width = 10, Height = 10, CornerRadius = new CornerRadius(5),
                 VerticalAlignment = VerticalAlignment.Center,
-                Background = (Brush)Ui.Brosse(coul),
+                Background = Ui.Brosse(coul),
                 ToolTip = p.EtatLibelle
             };
             Grid.SetColumn(point, 0);
@@ -62,7 +61,7 @@ namespace TordaRa
             {
                 ligneNom.Children.Add(new TextBlock
                 {
-                    Text = "⚠", Foreground = (Brush)Ui.Brosse("#F0A52A"), FontSize = 14,
+                    Text = "⚠", Foreground = Ui.Brosse("#F0A52A"), FontSize = 14,
                     Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
                     ToolTip = p.NbProblemes > 0 ? p.NbProblemes + " problème(s)" : "Action requise"
                 });
@@ -83,7 +82,7 @@ namespace TordaRa
             centre.Children.Add(new TextBlock
             {
                 Text = string.Join("  ·  ", bits.ToArray()),
-                Foreground = (Brush)Ui.Brosse("#93A3B6"), FontSize = 12.5,
+                Foreground = Ui.Brosse("#93A3B6"), FontSize = 12.5,
                 TextTrimming = TextTrimming.CharacterEllipsis
             });
 
@@ -101,7 +100,7 @@ namespace TordaRa
                 centre.Children.Add(new TextBlock
                 {
                     Text = string.Join("  ·  ", infos.ToArray()),
-                    Foreground = (Brush)Ui.Brosse("#7E8EA0"), FontSize = 11.5,
+                    Foreground = Ui.Brosse("#7E8EA0"), FontSize = 11.5,
                     TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 2, 0, 0)
                 });
             }
@@ -112,12 +111,12 @@ namespace TordaRa
             var droite = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             droite.Children.Add(new TextBlock
             {
-                Text = "Vu", Foreground = (Brush)Ui.Brosse("#5B6C80"), FontSize = 10, HorizontalAlignment = HorizontalAlignment.Right
+                Text = "Vu", Foreground = Ui.Brosse("#5B6C80"), FontSize = 10, HorizontalAlignment = HorizontalAlignment.Right
             });
             droite.Children.Add(new TextBlock
             {
                 Text = VueCourte(p.DerniereVue),
-                Foreground = (Brush)Ui.Brosse(p.Muet ? "#E5484D" : "#93A3B6"), FontSize = 12,
+                Foreground = Ui.Brosse(p.Muet ? "#E5484D" : "#93A3B6"), FontSize = 12,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 ToolTip = p.Muet ? "Muet depuis plus d'une semaine" : null
             });
@@ -136,7 +135,7 @@ namespace TordaRa
             {
                 Style = (Style)Fen.FindResource("BtnNu"), Width = 40, Height = 40, Margin = new Thickness(6, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center,
-                Content = new TextBlock { Text = "✎", FontSize = 16, Foreground = (Brush)Ui.Brosse("#93A3B6"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+                Content = new TextBlock { Text = "✎", FontSize = 16, Foreground = Ui.Brosse("#93A3B6"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
                 ToolTip = p.Lie ? "Modifier le lien Bridge / l'affectation" : "Lier à un poste Bridge / affecter"
             };
             edit.Click += (a, e) => EditerPosteEsetUi(p);
@@ -185,7 +184,6 @@ namespace TordaRa
                     else erreur = r.Erreur.Length > 0 ? r.Erreur : "Le poste Bridge lié ne répond pas (vérifiez le numéro).";
                 }
                 catch (Exception ex) { erreur = "Connexion impossible : " + ex.GetType().Name; }
-                string msg = erreur;
                 try
                 {
                     Fen.Dispatcher.BeginInvoke(new Action(() =>
@@ -193,7 +191,7 @@ namespace TordaRa
                         bouton.IsEnabled = true;
                         // An empty message means the viewer opened, so RepErreur keeps the blank
                         // set at the start.
-                        if (msg.Length > 0) T("RepErreur").Text = msg;
+                        if (erreur.Length > 0) T("RepErreur").Text = erreur;
                     }));
                 }
                 catch { }
@@ -212,7 +210,7 @@ namespace TordaRa
                 Width = 470, SizeToContent = SizeToContent.Height, Title = "Poste supervisé",
                 Owner = Fen, WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
-                Background = (Brush)Ui.Brosse("#0E1B27"), Foreground = (Brush)Ui.Brosse("#EAF1F8"),
+                Background = Ui.Brosse("#0E1B27"), Foreground = Ui.Brosse("#EAF1F8"),
                 FontFamily = Fen.FontFamily, FontSize = 14
             };
             dlg.Resources.MergedDictionaries.Add(styles);
@@ -303,7 +301,7 @@ namespace TordaRa
                     catch { }
                 });
             };
-            dlg.Content = new Border { BorderBrush = (Brush)Ui.Brosse("#24FFFFFF"), BorderThickness = new Thickness(1), Child = panneau };
+            dlg.Content = new Border { BorderBrush = Ui.Brosse("#24FFFFFF"), BorderThickness = new Thickness(1), Child = panneau };
             // ShowDialog keeps pumping messages, so the worker callbacks above still run while it
             // blocks.
             dlg.ShowDialog();
@@ -345,14 +343,13 @@ namespace TordaRa
             string numero = Identifiant();
             // Attaching requires this station to be a host with a 9-character identifier.
             if (!_c.Hote || numero.Length != 9) { Toast("Mettez d'abord ce poste en service.", true); return; }
-            string idPoste = _c.Cfg.Id;
             var styles = Ui.Styles();
             var dlg = new Window
             {
                 Width = 520, SizeToContent = SizeToContent.Height, MaxHeight = 640,
                 Title = "Rattacher à la supervision", Owner = Fen, WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 WindowStyle = WindowStyle.None, ResizeMode = ResizeMode.NoResize, ShowInTaskbar = false,
-                Background = (Brush)Ui.Brosse("#0E1B27"), Foreground = (Brush)Ui.Brosse("#EAF1F8"),
+                Background = Ui.Brosse("#0E1B27"), Foreground = Ui.Brosse("#EAF1F8"),
                 FontFamily = Fen.FontFamily, FontSize = 14
             };
             dlg.Resources.MergedDictionaries.Add(styles);
@@ -413,8 +410,8 @@ namespace TordaRa
             {
                 var carte = new Border
                 {
-                    Background = (Brush)Ui.Brosse(choisi ? "#2611C562" : "#0FFFFFFF"),
-                    BorderBrush = (Brush)Ui.Brosse(choisi ? "#8011C562" : "#24FFFFFF"),
+                    Background = Ui.Brosse(choisi ? "#2611C562" : "#0FFFFFFF"),
+                    BorderBrush = Ui.Brosse(choisi ? "#8011C562" : "#24FFFFFF"),
                     BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 6),
                     Cursor = System.Windows.Input.Cursors.Hand
@@ -422,7 +419,7 @@ namespace TordaRa
                 var sp = new StackPanel();
                 sp.Children.Add(new TextBlock { Text = titre, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
                 if (!string.IsNullOrEmpty(sous))
-                    sp.Children.Add(new TextBlock { Text = sous, Foreground = (Brush)Ui.Brosse("#93A3B6"), FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis });
+                    sp.Children.Add(new TextBlock { Text = sous, Foreground = Ui.Brosse("#93A3B6"), FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis });
                 carte.Child = sp;
                 return carte;
             };
@@ -462,10 +459,10 @@ namespace TordaRa
                         var ligne = ligneChoix(nomAff, client + "  ·  " + m.EtatLibelle, m == selM[0]);
                         // A click looks the machine up again by Uuid in the current list.
                         // Highlighting compares references with selM[0].
-                        string capture = m.Uuid;
+                        string uuid = m.Uuid;
                         ligne.MouseLeftButtonDown += (a, e) =>
                         {
-                            foreach (var x in machines) if (x.Uuid == capture) { selM[0] = x; break; }
+                            foreach (var x in machines) if (x.Uuid == uuid) { selM[0] = x; break; }
                             // Redraws the whole list so the highlight moves to the clicked row.
                             majBoutons(); redessiner();
                         };
@@ -587,7 +584,7 @@ namespace TordaRa
             // Starts with machine mode highlighted and OK disabled until the loader picks a
             // selection.
             majBoutons();
-            dlg.Content = new Border { BorderBrush = (Brush)Ui.Brosse("#24FFFFFF"), BorderThickness = new Thickness(1), Child = panneau };
+            dlg.Content = new Border { BorderBrush = Ui.Brosse("#24FFFFFF"), BorderThickness = new Thickness(1), Child = panneau };
             dlg.ShowDialog();
         }
     }

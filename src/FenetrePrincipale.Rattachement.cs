@@ -11,9 +11,9 @@ namespace TordaRa
     internal sealed partial class FenetrePrincipale
     {
         /// <summary>Dialogue « attribuer ce poste » : même modèle que l'installeur, remplis avec les données de l'API.</summary>
-        private sealed partial class ce
+        private sealed partial class AttributionPoste
         {
-            public FenetrePrincipale acx;
+            public FenetrePrincipale fenetre;
             public Window dlg;
             public string idPoste, numero, machineLocale;
             public bool[] modeMachine;
@@ -49,8 +49,8 @@ namespace TordaRa
                         // Any exception from the API counts as a refusal, so the callback always
                         // runs and re-enables the button.
                         okRes = machineMode
-                            ? acx._c.Operateur.EditerPosteSupport(pm.IdGs, pm.Uuid, numero, pm.AffecteA)
-                            : acx._c.Operateur.AffecterDossier(idPoste, pc.Nom);
+                            ? fenetre._c.Operateur.EditerPosteSupport(pm.IdGs, pm.Uuid, numero, pm.AffecteA)
+                            : fenetre._c.Operateur.AffecterDossier(idPoste, pc.Nom);
                     }
                     catch { okRes = false; }
                     try
@@ -58,18 +58,18 @@ namespace TordaRa
                         // Controls may only be touched through the window's dispatcher. If
                         // BeginInvoke throws here, the result is dropped and the button stays
                         // disabled.
-                        acx.Fen.Dispatcher.BeginInvoke(new Action(() =>
+                        fenetre.Fen.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             if (okRes)
                             {
-                                acx._rattachementFait = true;
-                                acx.E("BandeauRattacher").Visibility = Visibility.Collapsed;
+                                fenetre._rattachementFait = true;
+                                fenetre.E("BandeauRattacher").Visibility = Visibility.Collapsed;
                                 dlg.Close();
                                 // A machine with an empty name is announced as "la supervision".
-                                acx.Toast(machineMode
+                                fenetre.Toast(machineMode
                                     ? "Poste rattaché à « " + (pm.Nom.Length > 0 ? pm.Nom : "la supervision") + " »."
                                     : "Poste affecté à « " + pc.Nom + " ».", false);
-                                acx.RemplirRepertoire();
+                                fenetre.RemplirRepertoire();
                                 return;
                             }
                             ok.IsEnabled = true;
@@ -88,16 +88,16 @@ namespace TordaRa
                 // show. A failed call gives an empty list, never null.
                 List<PosteEset> postes = null;
                 List<ClientSupport> dossiers = null;
-                try { postes = acx._c.Operateur.PostesSupport(); } catch { }
-                try { dossiers = acx._c.Operateur.ClientsSupport(); } catch { }
-                List<PosteEset> pm2 = postes ?? new List<PosteEset>();
-                List<ClientSupport> cm2 = dossiers ?? new List<ClientSupport>();
+                try { postes = fenetre._c.Operateur.PostesSupport(); } catch { }
+                try { dossiers = fenetre._c.Operateur.ClientsSupport(); } catch { }
+                List<PosteEset> postesLus = postes ?? new List<PosteEset>();
+                List<ClientSupport> dossiersLus = dossiers ?? new List<ClientSupport>();
                 try
                 {
-                    acx.Fen.Dispatcher.BeginInvoke(new Action(() =>
+                    fenetre.Fen.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         machines.Clear();
-                        machines.AddRange(pm2);
+                        machines.AddRange(postesLus);
                         // The local machine comes first, then the rest by name, ignoring case. For
                         // example, with local "PC-B", [pc-c, PC-B, pc-a] becomes [PC-B, pc-a,
                         // pc-c].
@@ -119,7 +119,7 @@ namespace TordaRa
                             }
                         }
                         clients.Clear();
-                        clients.AddRange(cm2);
+                        clients.AddRange(dossiersLus);
                         clients.Sort((a, b) => string.Compare(a.Nom, b.Nom, StringComparison.OrdinalIgnoreCase));
                         // Button states are recomputed before redrawing, since the selection may
                         // have just changed.

@@ -153,10 +153,9 @@ namespace TordaRa
                 else if (!bridge.EstWindows) prendre.ToolTip = "Caisse Android : utilisez la console web";
                 else if (!bridge.EnLigne) prendre.ToolTip = "Poste hors ligne";
                 else if (bridge.Occupe) prendre.ToolTip = "Une prise en main est déjà en cours sur ce poste.";
-                PosteOp b = bridge;
                 // The handler receives its own button so ConnecterPosteUi can act on the control
                 // that was clicked.
-                prendre.Click += (s, e) => ConnecterPosteUi(b, prendre);
+                prendre.Click += (s, e) => ConnecterPosteUi(bridge, prendre);
                 actions.Children.Add(prendre);
             }
             else if (eset != null)
@@ -175,7 +174,6 @@ namespace TordaRa
             }
             if (eset != null)
             {
-                PosteEset cibleEset = eset;
                 var crayon = new Button
                 {
                     Style = (Style)Fen.FindResource("BtnNu"), Width = 40, Height = 40,
@@ -187,7 +185,7 @@ namespace TordaRa
                     },
                     ToolTip = eset.Lie ? "Modifier le lien Bridge / l'affectation" : "Lier à un poste Bridge / affecter"
                 };
-                crayon.Click += (s, e) => EditerPosteEsetUi(cibleEset);
+                crayon.Click += (s, e) => EditerPosteEsetUi(eset);
                 actions.Children.Add(crayon);
             }
             Grid.SetColumn(actions, 3);

@@ -205,19 +205,16 @@ namespace TordaRa
                 try { if (_c.Operateur.SupportDisponible) { ep = _c.Operateur.PostesSupport(); cs = _c.Operateur.ClientsSupport(); ts = _c.Operateur.TachesSupport(); } }
                 catch (Exception ex) { Journal.Ecrire("parc supervisé : " + ex.GetType().Name); }
                 try { _c.Operateur.ChargerMoi(); } catch { }
-                // These locals are the values the dispatcher delegate below applies on the UI
-                // thread.
-                var resPostes = postes; var resDossiers = dossiers; var resEset = ep; var resClients = cs; var resTaches = ts;
                 try
                 {
                     Fen.Dispatcher.BeginInvoke(new Action(delegate
                     {
                         _chargeRepertoire = false;
-                        _postes = resPostes;
-                        AppliquerDossiers(resDossiers);
-                        _postesEset = resEset;
-                        _clientsSupport = resClients;
-                        _tachesSupport = resTaches;
+                        _postes = postes;
+                        AppliquerDossiers(dossiers);
+                        _postesEset = ep;
+                        _clientsSupport = cs;
+                        _tachesSupport = ts;
                         RemplirRepertoire();
                     }));
                 }
@@ -447,19 +444,19 @@ namespace TordaRa
             // "Sans dossier" appears only when at least one post has no client.
             if (nbSans > 0) pile.Children.Add(NoeudBouton("sans", "Sans dossier", nbSans, 0, true));
             }
-            bool aptitude = _c.Operateur.SupportDisponible;
+            bool supportDispo = _c.Operateur.SupportDisponible;
             // Le parc supervisé (monter en support) est un autre monde : il reste
             // accessible même sans abonnement Bridge.
             var clientsSup = ClientsSupervises();
             // The supervised section is shown when clients exist or support access is available,
             // even without a Bridge profile.
-            if (clientsSup.Count > 0 || aptitude)
+            if (clientsSup.Count > 0 || supportDispo)
             {
                 // The section header is added only when Bridge entries are drawn above it.
                 if (pile.Children.Count > 0) pile.Children.Add(EnteteArbre("Parc supervisé"));
                 foreach (var cs in clientsSup)
                     pile.Children.Add(NoeudBouton("cli:" + cs.Nom, (cs.Alerte ? "⚠ " : "") + cs.Nom, cs.Nb, 0, true));
-                if (aptitude) pile.Children.Add(NoeudBouton("taches-support", "Tous les tickets", _tachesSupport.Count, 0, false));
+                if (supportDispo) pile.Children.Add(NoeudBouton("taches-support", "Tous les tickets", _tachesSupport.Count, 0, false));
                 pile.Children.Add(ActionArbre("＋  Ajouter un client", delegate { AjouterClientSupervise(); }));
                 pile.Children.Add(ActionArbre("＋  Inviter un poste", delegate { InviterPoste(null); }));
             }
@@ -469,7 +466,7 @@ namespace TordaRa
         private List<ClientSup> ClientsSupervises()
         {
             var map = new Dictionary<string, ClientSup>(StringComparer.CurrentCultureIgnoreCase);
-            Func<string, ClientSup> g = delegate(string nom)
+            Func<string, ClientSup> clientDe = delegate(string nom)
             {
                 // A blank or null client is grouped under "(sans client)", the same key used when
                 // grouping supervised posts.
@@ -480,7 +477,7 @@ namespace TordaRa
             };
             var lies = new HashSet<string>();
             foreach (var e in _postesEset) if (e.Lie) lies.Add(e.BridgeNumero);
-            foreach (var e in _postesEset) { var cs = g(e.Client); cs.Nb++; if (e.Alerte) cs.Alerte = true; }
+            foreach (var e in _postesEset) { var cs = clientDe(e.Client); cs.Nb++; if (e.Alerte) cs.Alerte = true; }
             foreach (var p in _postes)
             {
                 if (!p.Supervise) continue;
@@ -488,11 +485,11 @@ namespace TordaRa
                 // already counted in the ESET loop above, so it is skipped to avoid counting the
                 // same machine twice. Other numbers are always counted.
                 if (p.Numero.Length == 9 && lies.Contains(p.Numero)) continue;
-                g(p.Client).Nb++;
+                clientDe(p.Client).Nb++;
             }
             // Support folders create a client entry even with no machine, so such clients appear
             // in the tree with a count of 0.
-            foreach (var d in _dossiersSupport) g(d);
+            foreach (var d in _dossiersSupport) clientDe(d);
             var res = new List<ClientSup>(map.Values);
             // Clients with an alert are listed first, then by name.
             res.Sort(delegate(ClientSup a, ClientSup b)
