@@ -36,13 +36,13 @@ namespace TordaRa {
           bool alt = (k.flags & Native.LLKHF_ALTDOWN) != 0;
           // Ctrl has no flag in the hook data, so its state is read directly.
           bool ctrl = (Native.GetAsyncKeyState(Native.VK_CONTROL) & 0x8000) != 0;
-          bool gagne =
+          bool reservee =
             // Touches Windows gauche et droite.
             vk == 0x5B || vk == 0x5C ||
             // Alt+Tab, Alt+Echap, Ctrl+Echap.
             (alt && (vk == 0x09 || vk == 0x1B)) ||
             (ctrl && vk == 0x1B);
-          if (gagne && !injecte) {
+          if (reservee && !injecte) {
             _vers(vk, bas);
             return (IntPtr)1; // la touche ne va pas plus loin sur ce poste
           }

@@ -48,12 +48,12 @@ namespace TordaRa {
     public void DemanderCle() { _cleDemandee = true; }
 
     /// <summary>Nombre de tuiles d'un cote, arrondi au-dessus.</summary>
-    public static int Decoupe(int cote) { return (cote + Tuile - 1) / Tuile; }
+    public static int TuilesParCote(int cote) { return (cote + Tuile - 1) / Tuile; }
 
     /// <summary>Empreintes FNV-1a 64 bits des tuiles d'une image, ligne par ligne.</summary>
     public static ulong[] EmpreintesTuiles(int[] pixels, int largeur, int hauteur) {
-      int nx = Decoupe(largeur);
-      int ny = Decoupe(hauteur);
+      int nx = TuilesParCote(largeur);
+      int ny = TuilesParCote(hauteur);
       var empreintes = new ulong[nx * ny];
       // FNV-1a 64-bit offset basis; the multiplier below is the 64-bit prime.
       for (int i = 0; i < empreintes.Length; i++) empreintes[i] = 14695981039346656037L;
@@ -118,7 +118,7 @@ namespace TordaRa {
 
     static List<TuileCodee> Encoder(int largeur, int hauteur, List<int> indices,
         Func<int, int, int, int, byte[]> encoderTuile) {
-      int nx = Decoupe(largeur);
+      int nx = TuilesParCote(largeur);
       // Counts the frame and zones headers, then 12 bytes plus the JPEG for each tile. Past 716800
       // bytes the zones are dropped and a full image is sent instead.
       long taille = EnTeteTrame + EnTeteZones;

@@ -37,7 +37,7 @@ namespace TordaRa
             Fichiers = new Transferts(this, true);
         }
 
-        // Mode automatise G-4 : jonction depuis un ticket plutot que depuis un identifiant.
+        // Mode automatise : jonction depuis un ticket plutot que depuis un identifiant.
         public LiaisonVisionneuse(string serveur, string nom, string ticketInitial)
         {
             _serveur = serveur; _code = ""; _mdp = ""; _nom = nom;
@@ -47,11 +47,11 @@ namespace TordaRa
             Fichiers = new Transferts(this, true);
         }
 
-        // Droits effectifs accordes sur le poste cible (G-4), renvoyes avec « ok ».
+        // Droits effectifs accordes sur le poste cible, renvoyes avec « ok ».
         public string[] Droits = new string[0];
 
         // Vrai si le poste a annonce cette capacite
-        public bool A(string capacite)
+        public bool ACapacite(string capacite)
         {
             // Returns false for any capacity until an "ok" with "caps" has arrived.
             return System.Array.IndexOf(Capacites, capacite) >= 0;
@@ -66,15 +66,15 @@ namespace TordaRa
         public event Action<string> PresseRecue;             // texte du presse-papier distant
         public event Action<string> Fin;
         public event Action<TimeSpan, string> Mesure;         // premiere image affichee (temps ecoule, detail)
-        public event Action<MsgRedemarrage> RedemarrageRecu; // demarrage sur le poste distant (G-4-a)
-        public event Action<MsgTermEtat> TermEtatRecu;       // etat de la console distante (G-4-b)
+        public event Action<MsgRedemarrage> RedemarrageRecu; // demarrage sur le poste distant
+        public event Action<MsgTermEtat> TermEtatRecu;       // etat de la console distante
         public event Action<string, string> TermSortieRecue; // flux (out / err), texte
         public event Action<List<ProcDistant>> ProcessusRecus;
         public event Action<List<SvcDistant>> ServicesRecus;
         public event Action<MsgOutilResultat> OutilResultatRecu;
         public event Action<string, string> RefusDroitRecu;  // type de l'outil, droit manquant
-        public event Action<string> RdpRecu;                 // jeton de complement d'acces bureau a distance (G-4)
-        public event Action<bool, string> RattacheRecu;      // rattachement du poste de prise en main (G-4)
+        public event Action<string> RdpRecu;                 // jeton de complement d'acces bureau a distance
+        public event Action<bool, string> RattacheRecu;      // rattachement du poste de prise en main
 
         public void Demarrer() { Task.Run(Boucle); }
 
@@ -196,7 +196,7 @@ namespace TordaRa
                     NomPoste = Json.Chaine(m, "nom");
                     // Capabilities are reset on every "ok", so a reconnection to a poste that no
                     // longer announces "caps" does not keep the old list.
-                    Capacites = new List<string>().ToArray();
+                    Capacites = new string[0];
                     object recu;
                     if (m.TryGetValue("caps", out recu) && recu is System.Collections.IEnumerable && !(recu is string))
                     {
@@ -293,25 +293,25 @@ namespace TordaRa
         // Trame binaire du relais. 0x01 numero(4) jpeg : image complete. 0x03 : trame zones. 0x02 : transfert de fichier.
         void TraiterBinaire(byte[] d)
         {
-            if (d.Length < 5) return;
+            if (d.Length < EncodeurZones.EnTeteTrame) return;
             // At least 6 bytes are required, so a type-1 frame carries at least one JPEG byte.
-            if (d[0] == 0x01 && d.Length >= 6)
+            if (d[0] == EncodeurZones.TypeImage && d.Length >= 6)
             {
                 // The frame number is big-endian in bytes 1 to 4. For example, 00 00 01 02 gives
                 // 258.
-                uint num2 = ((uint)d[1] << 24) | ((uint)d[2] << 16) | ((uint)d[3] << 8) | d[4];
-                var jpeg = new byte[d.Length - 5];
-                System.Buffer.BlockCopy(d, 5, jpeg, 0, jpeg.Length);
+                uint numero = ((uint)d[1] << 24) | ((uint)d[2] << 16) | ((uint)d[3] << 8) | d[4];
+                var jpeg = new byte[d.Length - EncodeurZones.EnTeteTrame];
+                System.Buffer.BlockCopy(d, EncodeurZones.EnTeteTrame, jpeg, 0, jpeg.Length);
                 // This measurement is taken once per instance, not once per reconnection, and
                 // starts from the moment access was granted.
                 if (!_premiereImage) { _premiereImage = true; var mesure = Mesure; long t = _chrono.ElapsedMilliseconds; if (mesure != null) mesure(TimeSpan.FromMilliseconds(t - _autoriseMs), "première image " + (t - _autoriseMs) + " ms après l'accord ; accord " + (_autoriseMs - _okMs) + " ms après la jonction"); }
-                var img = ImageRecue;
-                if (img != null) img(jpeg, num2);
+                var ev = ImageRecue;
+                if (ev != null) ev(jpeg, numero);
             }
-            else if (d[0] == 0x03)
+            else if (d[0] == EncodeurZones.TypeZones)
             {
-                var zr = ZonesRecues;
-                if (zr != null) zr(d, TrameZones.Lire(d), TrameZones.NumeroDe(d).Value);
+                var ev = ZonesRecues;
+                if (ev != null) ev(d, TrameZones.Lire(d), TrameZones.NumeroDe(d).Value);
             }
             else if (d[0] == 0x02 && d.Length >= 6)
             {
@@ -393,7 +393,7 @@ namespace TordaRa
             var m = new Dictionary<string, object>(); m["t"] = "rdp"; Envoyer(m);
         }
 
-        // Rattachement du poste par jeton (G-4)
+        // Rattachement du poste par jeton
         public void DemanderRattachement(string jeton, bool demarrage)
         {
             var m = new Dictionary<string, object>();
@@ -454,7 +454,7 @@ namespace TordaRa
             var m = new Dictionary<string, object>(); m["t"] = "cad"; Envoyer(m);
         }
 
-        // --- Demarrage, console, processus et services (G-4-a et G-4-b) ---
+        // --- Demarrage, console, processus et services ---
 
         void Simple(string type)
         {

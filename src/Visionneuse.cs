@@ -324,7 +324,7 @@ namespace TordaRa
             if (b != null) b.ToolTip = _favori ? "Retirer ce poste de mes favoris" : "Ajouter ce poste à mes favoris";
         }
 
-        private static string ChiffresV(string s)
+        private static string Chiffres(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             StringBuilder b = new StringBuilder(s.Length);
@@ -334,7 +334,7 @@ namespace TordaRa
 
         private void BasculerFavoriViewer()
         {
-            if (_idCarnet.Length > 0) { ToglerFavori(); return; }
+            if (_idCarnet.Length > 0) { InverserFavori(); return; }
             Toast("Recherche du poste dans votre carnet…");
             // The device list is fetched on a pool thread. The result is handled back on the
             // dispatcher.
@@ -343,10 +343,10 @@ namespace TordaRa
                 PosteOp trouve = null;
                 try
                 {
-                    string cible = ChiffresV(_id);
+                    string cible = Chiffres(_id);
                     // Only the digits are compared, so "123 456 789" and "123-456-789" match. Any
                     // failure leaves trouve null, which leads to the attach offer.
-                    trouve = _c.Operateur.Postes().Find(delegate(PosteOp x) { return ChiffresV(x.Numero) == cible; });
+                    trouve = _c.Operateur.Postes().Find(delegate(PosteOp x) { return Chiffres(x.Numero) == cible; });
                 }
                 catch { }
                 try
@@ -357,7 +357,7 @@ namespace TordaRa
                         {
                             _idCarnet = trouve.Id; _favori = trouve.Favori;
                             MajFavori();
-                            ToglerFavori();
+                            InverserFavori();
                             return;
                         }
                         ProposerRattachement();
@@ -403,7 +403,7 @@ namespace TordaRa
         }
 
         /// <summary>Ajoute (ou retire) le poste à mes favoris : la coche suit le clic, sauvegarde derrière.</summary>
-        private void ToglerFavori()
+        private void InverserFavori()
         {
             if (_idCarnet.Length == 0) return;
             // The star flips at once. If the background save fails or throws, it is set back to
@@ -527,18 +527,18 @@ namespace TordaRa
 
         private void AjusterOutils()
         {
-            F<Button>("BtnChat").Visibility = _l.A("chat") ? Visibility.Visible : Visibility.Collapsed;
-            F<Button>("BtnFichier").Visibility = _l.A("fichiers") ? Visibility.Visible : Visibility.Collapsed;
-            F<Button>("BtnColler").Visibility = _l.A("texte") ? Visibility.Visible : Visibility.Collapsed;
+            F<Button>("BtnChat").Visibility = _l.ACapacite("chat") ? Visibility.Visible : Visibility.Collapsed;
+            F<Button>("BtnFichier").Visibility = _l.ACapacite("fichiers") ? Visibility.Visible : Visibility.Collapsed;
+            F<Button>("BtnColler").Visibility = _l.ACapacite("texte") ? Visibility.Visible : Visibility.Collapsed;
             AjusterMenuOutils();
             foreach (object o in F<StackPanel>("ListeClavier").Children)
             {
                 Button b = o as Button;
                 // Buttons are found by "presse-papiers" in their label. Both clipboard entries
                 // built in ConstruireMenuClavier rely on that wording, so renaming either label
-                // stops it from following _l.A("presse").
+                // stops it from following _l.ACapacite("presse").
                 if (b != null && b.Content is string && ((string)b.Content).Contains("presse-papiers"))
-                    b.Visibility = _l.A("presse") ? Visibility.Visible : Visibility.Collapsed;
+                    b.Visibility = _l.ACapacite("presse") ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
@@ -732,8 +732,8 @@ namespace TordaRa
             _ecrans = liste;
             _ecranActif = actif;
             // The screen button appears only when there is more than one screen and
-            // _l.A("moniteurs") is true. Screen numbers are shown from 1.
-            F<Button>("BtnEcrans").Visibility = liste.Count > 1 && _l.A("moniteurs") ? Visibility.Visible : Visibility.Collapsed;
+            // _l.ACapacite("moniteurs") is true. Screen numbers are shown from 1.
+            F<Button>("BtnEcrans").Visibility = liste.Count > 1 && _l.ACapacite("moniteurs") ? Visibility.Visible : Visibility.Collapsed;
             F<TextBlock>("TexteEcrans").Text = "Écran " + (actif + 1) + " / " + liste.Count;
             StackPanel pile = F<StackPanel>("ListeEcrans");
             pile.Children.Clear();
@@ -885,7 +885,7 @@ namespace TordaRa
         {
             // The clipboard is synced only on the first press, never on auto-repeat. Any Alt
             // combination is skipped, so AltGr (Ctrl+Alt) characters do not trigger a sync.
-            if (!bas || repetition || !_l.A("presse")) return;
+            if (!bas || repetition || !_l.ACapacite("presse")) return;
             bool ctrl = (mods & ModifierKeys.Control) != 0;
             bool alt = (mods & ModifierKeys.Alt) != 0;
             bool maj = (mods & ModifierKeys.Shift) != 0;
@@ -1332,7 +1332,7 @@ namespace TordaRa
             if (t.Length == 0) return;
             // Un agent sans discussion ignorerait le message : on le dit plutôt,
             // et le texte reste dans le champ pour une nouvelle tentative.
-            if (!_l.A("chat")) { Toast("Ce poste n'a pas la discussion : mettez son agent à jour."); return; }
+            if (!_l.ACapacite("chat")) { Toast("Ce poste n'a pas la discussion : mettez son agent à jour."); return; }
             // L'envoi n'a de sens que connecté : en annoncer un reçu puis le perdre trompe l'utilisateur.
             if (_l.Etat != "connecte") { Toast("Pas de liaison avec le poste : le message n'est pas parti."); return; }
             _l.Discuter(t);
