@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace TordaRa
 {
-    /// <summary>Pur et sans E/S : l'agent envoie le flux découpé en trames (v13.7).</summary>
+    /// <summary>Pur et sans E/S : l'agent envoie le flux découpé en trames.</summary>
     internal static class Decoupe
     {
         /// <summary>Découpe un texte en morceaux d'AU PLUS max caractères, sans couper au milieu d'un

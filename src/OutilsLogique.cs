@@ -4,7 +4,7 @@ using System.Text;
 
 namespace TordaRa
 {
-    /// <summary>Processus système qu'on ne doit JAMAIS arrêter depuis la console (v13.7).</summary>
+    /// <summary>Processus système qu'on ne doit JAMAIS arrêter depuis la console.</summary>
     internal static class ProcessusProteges
     {
         /// <summary>
@@ -135,7 +135,7 @@ namespace TordaRa
             return n.Length > 0 ? n : "Un technicien";
         }
     }
-    /// <summary>Moteur pur du redémarrage à distance (v14) : synchrone, le temps est passé en argument, les
+    /// <summary>Moteur pur du redémarrage à distance : synchrone, le temps est passé en argument, les
     /// effets passent par l'interface. La visionneuse de la session active demande l'accord ; sans elle (écran
     /// verrouillé, personne devant) un compte à rebours direct de 15 s.</summary>
     internal sealed class MachineRedemarrage
@@ -212,7 +212,7 @@ namespace TordaRa
         }
 
         /// <summary>La politique redémarrage=off arrive pendant l'attente/le compte à rebours : annoncer,
-        /// fermer l'overlay du poste et repartir à vide (v14.1).</summary>
+        /// fermer l'overlay du poste et repartir à vide.</summary>
         public void Revoquer()
         {
             if (_etat != EtatRedemarrage.AttenteAccord && _etat != EtatRedemarrage.CompteARebours) return;
@@ -260,7 +260,7 @@ namespace TordaRa
         /// </summary>
         private void Remettre() { _etat = EtatRedemarrage.Repos; _sp = ""; _qui = ""; }
     }
-    /// <summary>Dépendances injectables de l'outillage (v13.7).</summary>
+    /// <summary>Dépendances injectables de l'outillage.</summary>
     internal sealed class ContexteOutils
     {
         public ContexteOutils()
@@ -284,14 +284,14 @@ namespace TordaRa
         public IPoste Poste;
         public IRedemarrageEffets Redemarrage;
         public int PidAgent;
-        public Func<bool> RedemarrageAutorise; // v14 : politique poste redémarrage ≠ off
+        public Func<bool> RedemarrageAutorise; // politique poste redémarrage ≠ off
         public Action RedemarrageLance;         // le redémarrage part : l'hôte garde ce qu'il doit retrouver après
         public Func<bool> OutilsAutorise;
         public Action<Dictionary<string, object>> Envoyer;
         public Action<string> Journal;
         public Func<long> Maintenant;
         public Action<Action> EnArriere;
-        public Action<int> Attendre;            // v14.1 : Thread.Sleep injectable, les tests n'attendent pas le vrai compte à rebours
+        public Action<int> Attendre;            // Thread.Sleep injectable, les tests n'attendent pas le vrai compte à rebours
         public int DebitTerminalParSeconde;
         public int RafaleTerminal;
     }
