@@ -29,17 +29,17 @@ namespace TordaRa
 
             // The progress bar is two star columns that always add up to 100. Example: Pourcent 37
             // gives 37* filled and 63* remaining.
-            Grid pour = new Grid { Height = 4, Margin = new Thickness(0, 6, 0, 0) };
+            Grid progression = new Grid { Height = 4, Margin = new Thickness(0, 6, 0, 0) };
             _fait = new ColumnDefinition { Width = new GridLength(0, GridUnitType.Star) };
             // A new row starts empty. Mettre then sets the real progress.
             _reste = new ColumnDefinition { Width = new GridLength(100, GridUnitType.Star) };
-            pour.ColumnDefinitions.Add(_fait);
-            pour.ColumnDefinitions.Add(_reste);
-            pour.Children.Add(new Border { Background = Ui.Brosse("#24FFFFFF"), CornerRadius = new CornerRadius(2), SnapsToDevicePixels = false });
+            progression.ColumnDefinitions.Add(_fait);
+            progression.ColumnDefinitions.Add(_reste);
+            progression.Children.Add(new Border { Background = Ui.Brosse("#24FFFFFF"), CornerRadius = new CornerRadius(2), SnapsToDevicePixels = false });
             // The track spans both columns, under the bar and the remaining part alike.
-            Grid.SetColumnSpan(pour.Children[0], 2);
+            Grid.SetColumnSpan(progression.Children[0], 2);
             _barre = new Border { Background = Ui.Brosse("#11C562"), CornerRadius = new CornerRadius(2) };
-            pour.Children.Add(_barre);
+            progression.Children.Add(_barre);
             Grid.SetColumn(_barre, 0);
 
             // Each click only raises the event. The owner decides what accepting, refusing,
@@ -54,7 +54,7 @@ namespace TordaRa
             StackPanel corps = new StackPanel();
             corps.Children.Add(_titre);
             corps.Children.Add(_etat);
-            corps.Children.Add(pour);
+            corps.Children.Add(progression);
             corps.Children.Add(_actions);
             Racine = new Border
             {

@@ -517,7 +517,7 @@ namespace TordaRa
         private void ChoixRattachement(PosteDistant poste)
         {
             string idPoste = string.IsNullOrEmpty(poste.Bureau)
-                ? _c.Operateur.IdentifiantOf(poste.NumeroDistant) : poste.Bureau;
+                ? _c.Operateur.IdentifiantPoste(poste.NumeroDistant) : poste.Bureau;
             if (idPoste.Length == 0) return;
             var styles = System.Windows.Application.Current.Resources;
             string numero = poste.NumeroDistant;
@@ -619,7 +619,7 @@ namespace TordaRa
                         int i = m.IndexOf(']');
                         if (i > 0 && i + 1 < m.Length)
                         {
-                            string bureauId = _c.Operateur.IdentifiantOf(m.Substring(i + 1));
+                            string bureauId = _c.Operateur.IdentifiantPoste(m.Substring(i + 1));
                             machines.Add(new PosteEset { Nom = m.Substring(i + 1), Bureau = bureauId, Os = "Bridge", LocalUuid = m.Substring(1, i - 1) });
                         }
                     }

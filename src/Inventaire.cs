@@ -151,9 +151,9 @@ namespace TordaRa
                 ok = DateTime.TryParseExact(t, formats, fr, DateTimeStyles.None, out d);
             }
             if (!ok) return "";
-            DateTime ref_ = maintenant ?? DateTime.Now;
+            DateTime reference = maintenant ?? DateTime.Now;
             // Dates up to two days after the reference time are still accepted.
-            if (d.Year < 1990 || d > ref_.AddDays(2)) return "";
+            if (d.Year < 1990 || d > reference.AddDays(2)) return "";
             return d.ToString("yyyy-MM-dd", inv);
         }
 
@@ -223,11 +223,11 @@ namespace TordaRa
                 r["misesAJour"] = null;
             else
             {
-                Dictionary<string, object> m2 = new Dictionary<string, object>();
-                m2["enAttente"] = maj.EnAttente;
+                Dictionary<string, object> misesAJour = new Dictionary<string, object>();
+                misesAJour["enAttente"] = maj.EnAttente;
                 // The key is left out when no install date is known.
-                if (!string.IsNullOrEmpty(maj.DerniereInstallee)) m2["derniereInstallee"] = maj.DerniereInstallee;
-                r["misesAJour"] = m2;
+                if (!string.IsNullOrEmpty(maj.DerniereInstallee)) misesAJour["derniereInstallee"] = maj.DerniereInstallee;
+                r["misesAJour"] = misesAJour;
             }
             List<object> ls = new List<object>();
             for (int i = 0; i < garder && i < logiciels.Count; i++)

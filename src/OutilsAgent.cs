@@ -69,7 +69,7 @@ namespace TordaRa
             ITerminal t;
             lock (_verrou)
             {
-                _redemarrage.VisionneuseParue(sp);
+                _redemarrage.VisionneusePartie(sp);
                 if (_terminaux.TryGetValue(sp, out t)) _terminaux.Remove(sp);
             }
             if (t != null) Arreter(t);

@@ -191,7 +191,7 @@ namespace TordaRa
         public void Annuler()
         {
             // Cancelling applies only during the countdown. An accord wait ends through Accord,
-            // Tick, Abandonner, VisionneuseParue or Revoquer.
+            // Tick, Abandonner, VisionneusePartie or Revoquer.
             if (_etat != EtatRedemarrage.CompteARebours) return;
             _e.Fermer();
             _e.Annoncer(_sp, "refuse", 0, "Redémarrage annulé par l'utilisateur du poste.");
@@ -199,7 +199,7 @@ namespace TordaRa
         }
 
         /// <summary>Une attente d'accord demandée par ce même demandeur est abandonnée.</summary>
-        public void VisionneuseParue(string sp)
+        public void VisionneusePartie(string sp)
         {
             // A viewer from a different requester leaves the wait untouched.
             if (_etat == EtatRedemarrage.AttenteAccord && _sp == sp) { _e.Fermer(); Remettre(); }

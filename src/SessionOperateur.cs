@@ -959,7 +959,7 @@ namespace TordaRa
         /// The fleet id (/op/postes) of the post that carries this number or this machine name,
         /// or "" when no post of the fleet does.
         /// </summary>
-        public string IdentifiantOf(string numeroOuMachine)
+        public string IdentifiantPoste(string numeroOuMachine)
         {
             if (string.IsNullOrEmpty(numeroOuMachine)) return "";
             foreach (PosteOp p in Postes())

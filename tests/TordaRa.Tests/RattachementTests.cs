@@ -33,15 +33,15 @@ namespace TordaRa.Tests
         }
 
         [Fact]
-        public void IdentifiantOfTrouveLePosteParSonNumeroOuSaMachine()
+        public void IdentifiantPosteTrouveLePosteParSonNumeroOuSaMachine()
         {
             using (var b = new PontBridge())
             {
                 var s = SessionOperateurTests.Connecter(b);
                 var poste = Enroler(b, s, "PC-ESSAI");
-                Assert.Equal(Json.Chaine(poste, "id"), s.IdentifiantOf(Json.Chaine(poste, "numero")));
-                Assert.Equal(Json.Chaine(poste, "id"), s.IdentifiantOf("pc-essai"));
-                Assert.Equal("", s.IdentifiantOf("123456789"));
+                Assert.Equal(Json.Chaine(poste, "id"), s.IdentifiantPoste(Json.Chaine(poste, "numero")));
+                Assert.Equal(Json.Chaine(poste, "id"), s.IdentifiantPoste("pc-essai"));
+                Assert.Equal("", s.IdentifiantPoste("123456789"));
             }
         }
 
