@@ -49,9 +49,9 @@ internal sealed class Barre : ApplicationContext {
         menu.BackColor = FondMenu; menu.ForeColor = TexteMenu;
         menu.Padding = new Padding(0, 6, 0, 6);
 
-        ToolStripMenuItem invite = new ToolStripMenuItem("Ouvrir " + Marque.Nom, null, delegate { Ouvrir(""); });
-        invite.Font = new Font(menu.Font, FontStyle.Bold);
-        menu.Items.Add(invite);
+        ToolStripMenuItem ouvrir = new ToolStripMenuItem("Ouvrir " + Marque.Nom, null, delegate { Ouvrir(""); });
+        ouvrir.Font = new Font(menu.Font, FontStyle.Bold);
+        menu.Items.Add(ouvrir);
         menu.Items.Add("Se connecter à un poste…", null, delegate { Ouvrir("connecter"); });
         menu.Items.Add("Console opérateur", null, delegate { _c.OuvrirConsole(); });
         menu.Items.Add("Paramètres", null, delegate { Ouvrir("parametres"); });
@@ -216,7 +216,7 @@ internal sealed class Barre : ApplicationContext {
     private void Ouvrir(string vue = "") {
         // When the application cannot open, the status line is shown in a message box instead.
         if (!_fenetres.Ouvrir(vue))
-            MessageBox.Show(_statut.Text + "\nVersion 0.10.58", Marque.Nom, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(_statut.Text + "\nVersion " + Build.Version, Marque.Nom, MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private void Quitter(bool force) {

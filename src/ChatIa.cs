@@ -50,7 +50,7 @@ namespace TordaRa
             _contexte = contexte ?? "";
             Fen = Ui.ChargerFenetre("ia.xaml");
             var logo = Ui.Logo();
-            Fen.Icon = Ui.Icone() as ImageSource;
+            Fen.Icon = Ui.Icone();
             F<WpfImage>("Logo").Source = logo;
             if (proprietaire != null)
             {
@@ -279,7 +279,7 @@ namespace TordaRa
             var saisie = F<WpfTextBox>("ChampQuestion");
             // The question is capped at 2000 characters. An empty result sends nothing and leaves
             // the window idle.
-            var question = Ia.Tronquer(saisie.Text, 2000);
+            var question = Ia.Tronquer(saisie.Text, Ia.MaxQuestion);
             if (question.Length == 0) return;
             // The page context goes only with the first question of a conversation. Recu clears
             // _premiere after a successful reply, or after a failed reply that still carries a

@@ -65,7 +65,7 @@ namespace TordaRa
             }
             if (o.SansUi)
             {
-                Journal.Ecrire("ouverture ignorée (--sans-ui) : 0.10.58");
+                Journal.Ecrire("ouverture ignorée (--sans-ui) : " + Build.Version);
                 return 0;
             }
             Ouvrir(serveur);

@@ -49,7 +49,7 @@ namespace TordaRa {
       // All trailing slashes are removed and exactly one is added: "x//" gives "x/".
       get { return Serveur.TrimEnd('/') + "/"; }
     }
-    public string Version { get { return "0.10.58"; } }
+    public string Version { get { return Build.Version; } }
     public string Nom { get { return string.IsNullOrEmpty(Cfg.Nom) ? Environment.MachineName : Cfg.Nom; } }
     public bool EstCible { get { return _estCible; } }
     /// <summary>

@@ -22,7 +22,7 @@ namespace TordaRa
         {
             _reponse = reponse;
             // The delay is fixed at 30 s here, whereas the other dialogs take it as a parameter.
-            _fin = DateTime.UtcNow.AddSeconds(30);
+            _fin = DateTime.UtcNow.AddSeconds(MachineEnregistrement.DelaiAccordS);
             Fen = Ui.ChargerFenetre("enregistrement.xaml");
             Fen.Icon = Ui.Icone();
             UiOutils.ExclureDeLaCapture(Fen);

@@ -45,7 +45,7 @@ namespace TordaRa
                 F<TextBlock>("Titre").Text = qui + " demande de redémarrer ce poste";
                 F<TextBlock>("Detail").Text = "Un technicien connecté à ce poste par " + TordaRa.Marque.Nom
                     + " en demande le redémarrage. Enregistrez votre travail avant d'accepter. Si vous acceptez, un compte à rebours de "
-                    + 15 + " s s'affichera et vous pourrez encore annuler. Sans réponse, la demande est refusée.";
+                    + MachineRedemarrage.CompteAReboursS + " s s'affichera et vous pourrez encore annuler. Sans réponse, la demande est refusée.";
                 F<Button>("BtnRefuser").Click += (s, e) => Repondre(false);
                 F<Button>("BtnAccepter").Click += (s, e) => Repondre(true);
             }

@@ -30,9 +30,7 @@ namespace TordaRa
         // Contenu couvert par la signature : produit, version, empreinte, URL.
         // Clé publique du manifeste : base64 d'un blob ECCPUBLICBLOB P-256 de
         // 72 octets.
-        const string ClePubliqueB64 =
-            "RUNTMSAAAACVG6pctFGYT/xyKAVxgaGrPzybS8aQRr63FC74GK0Bhqv1uQUYZhAl" +
-            "96Ya68ljT1uleesFPZli03ayHLQQJW+Z";
+        const string ClePubliqueB64 = Build.CleMajPublique;
 
         public static string Contenu(string produit, Info i)
         {
@@ -45,7 +43,7 @@ namespace TordaRa
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = delaiMs;
-            req.UserAgent = "TordaRa/0.10.58";
+            req.UserAgent = "TordaRa/" + Build.Version;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
             using (Stream s = resp.GetResponseStream())
             using (StreamReader r = new StreamReader(s, Encoding.UTF8))
@@ -63,9 +61,9 @@ namespace TordaRa
             try
             {
                 if (string.IsNullOrEmpty(ClePubliqueB64)) return false;
-                byte[] spki = Convert.FromBase64String(ClePubliqueB64);
+                byte[] blobCle = Convert.FromBase64String(ClePubliqueB64);
                 byte[] sig = Convert.FromBase64String(i.Signature);
-                using (CngKey cle = CngKey.Import(spki, CngKeyBlobFormat.EccPublicBlob))
+                using (CngKey cle = CngKey.Import(blobCle, CngKeyBlobFormat.EccPublicBlob))
                 using (ECDsaCng ecdsa = new ECDsaCng(cle))
                     return ecdsa.VerifyData(Encoding.UTF8.GetBytes(Contenu(produit, i)), sig,
                                             HashAlgorithmName.SHA256);
@@ -100,7 +98,7 @@ namespace TordaRa
                 // Version compares each part as a number, so "0.10.9" is lower than "0.10.58" and
                 // is ignored. A version that does not parse is treated as no update.
                 if (!Version.TryParse(i.Version, out distante) ||
-                    !Version.TryParse("0.10.58", out locale)) return null;
+                    !Version.TryParse(Build.Version, out locale)) return null;
                 if (distante <= locale) return null;
                 // Only server-relative paths are accepted. Recuperer joins this value to the
                 // server's scheme and host, so a full URL or ".." is refused before the signature
@@ -131,7 +129,7 @@ namespace TordaRa
                 string url = racine + (i.Url.StartsWith("/") ? "" : "/") + i.Url;
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.Timeout = 60000;
-                req.UserAgent = "TordaRa/0.10.58";
+                req.UserAgent = "TordaRa/" + Build.Version;
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (Stream s = resp.GetResponseStream())
                 using (FileStream f = File.Create(cible))
@@ -192,7 +190,7 @@ namespace TordaRa
                     try { File.Copy(nouvelle, cible, true); break; }
                     catch (IOException) { if (essais++ > 30) throw; System.Threading.Thread.Sleep(500); }
                 }
-                Journal.Ecrire("mise à jour appliquée : 0.10.58");
+                Journal.Ecrire("mise à jour appliquée : " + Build.Version);
                 // "--apres-maj" tells the restarted application that an update has just been
                 // applied.
                 Process.Start(new ProcessStartInfo(cible, argumentsApres + " --apres-maj") { UseShellExecute = false });

@@ -171,7 +171,7 @@ namespace TordaRa {
             double sombre = Contraste(fond, TexteSombre), clair = Contraste(fond, TexteClair);
             if (Math.Max(sombre, clair) >= 4.5) return sombre >= clair ? TexteSombre : TexteClair;
             // Neither reaches 4.5:1, so the choice is between pure black and white.
-            return Contraste(fond, "#000000") >= clair ? "#000000" : "#FFFFFF";
+            return Contraste(fond, "#000000") >= clair ? "#000000" : TexteClair;
         }
 
         public static string Eclaircir(string c, double part) {

@@ -427,7 +427,7 @@ namespace TordaRa
             {
                 // Logo bytes already downloaded take precedence over the embedded resource. With
                 // neither, no picture is added.
-                using (Stream flux = Marque.LogoPng != null ? (Stream)new MemoryStream(Marque.LogoPng)
+                using (Stream flux = Marque.LogoPng != null ? new MemoryStream(Marque.LogoPng)
                     : Assembly.GetExecutingAssembly().GetManifestResourceStream("TordaRa.logo.png"))
                     if (flux != null)
                         Controls.Add(new Forms.PictureBox { Image = new Bitmap(Image.FromStream(flux)), SizeMode = Forms.PictureBoxSizeMode.Zoom, Left = 26, Top = 22, Width = 66, Height = 66 });

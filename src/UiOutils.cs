@@ -49,7 +49,7 @@ namespace TordaRa
                 {
                     // A failure is swallowed: the window still opens, just without the display
                     // affinity.
-                    try { Native.SetWindowDisplayAffinity(h, 17u); }
+                    try { Native.SetWindowDisplayAffinity(h, Native.WDA_EXCLUDEFROMCAPTURE); }
                     catch { }
                 }
             };

@@ -214,7 +214,7 @@ namespace TordaRa
             // failed reply.
             LireQuota(reponse, Objet(donnees, "quota"));
             // Clamped to 0..int.MaxValue, so a missing id (-1) becomes 0.
-            reponse.IdConversation = (int)Math.Max(0L, Math.Min(2147483647L, Entier(donnees, "id_conversation")));
+            reponse.IdConversation = (int)Math.Max(0L, Math.Min(int.MaxValue, Entier(donnees, "id_conversation")));
             reponse.Propositions = (int)Math.Max(0L, Math.Min(10000L, Entier(donnees, "propositions")));
             reponse.Simulee = Json.Booleen(donnees, "mock");
             reponse.Modele = Texte(donnees, "local", 60).Trim();

@@ -62,7 +62,7 @@ namespace TordaRa
             {
                 bool essai = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORDARA_RUN"));
                 cle.SetValue("DisplayName", essai ? Marque.Nom + " (essai)" : Marque.Nom);
-                cle.SetValue("DisplayVersion", "0.10.58");
+                cle.SetValue("DisplayVersion", Build.Version);
                 cle.SetValue("Publisher", "DRALAREX");
                 cle.SetValue("InstallLocation", Journal.Dossier);
                 // ",0" selects the first icon resource in the executable.
@@ -388,7 +388,7 @@ namespace TordaRa
                 demande["nom"] = nom;
                 demande["machine"] = Environment.MachineName;
                 demande["os"] = Sante.Windows();
-                demande["version"] = "0.10.58";
+                demande["version"] = Build.Version;
                 byte[] corps = Encoding.UTF8.GetBytes(Json.Ecrire(demande));
                 HttpWebRequest requete = (HttpWebRequest)WebRequest.Create(serveur.TrimEnd('/') + "/enroll");
                 requete.Method = "POST";
