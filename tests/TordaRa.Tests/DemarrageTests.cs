@@ -58,7 +58,7 @@ namespace TordaRa.Tests
             {
                 Assert.Equal(0, Executer("--silencieux", maison, setup));
                 Assert.True(File.Exists(Path.Combine(dossier, "TordaRa.exe")));
-                Assert.Contains("installation terminée (silencieuse)", Programme.JournalDe(maison));
+                Assert.True(Programme.Attendre(() => Programme.JournalDe(maison).Contains("installation terminée (silencieuse)")), Programme.JournalDe(maison));
                 Assert.Contains("<value name=\"DisplayName\"", Inscription(maison));
                 // The installed copy, started as the agent: no WPF here, so it goes on without windows.
                 Assert.True(Programme.Attendre(() => Programme.JournalDe(maison).Contains("fenêtres de l'agent impossibles")));
@@ -78,7 +78,7 @@ namespace TordaRa.Tests
             Assert.Equal(0, Executer("--maj-finir 999999 \"" + cible + "\" --console --serveur " + Ferme + " --sans-ui", maison, nouveau));
             Assert.True(File.Exists(cible));
             Assert.False(File.Exists(nouveau));
-            Assert.Contains("mise à jour appliquée : 0.10.58", Programme.JournalDe(maison));
+            Assert.True(Programme.Attendre(() => Programme.JournalDe(maison).Contains("mise à jour appliquée : 0.10.58")), Programme.JournalDe(maison));
             Assert.True(Programme.Attendre(() => Programme.JournalDe(maison).Contains("ouverture ignorée (--sans-ui)")));
         }
 
